@@ -1,0 +1,10 @@
+namespace DiskMap.Core;
+
+/// <summary>
+/// Values have no explicit numbers, so reordering them changes their underlying integers.
+/// </summary>
+public enum OpKind { Move, Quarantine, EmptyRecycleBin, RemoveDir }
+
+public enum ReminderAction { None, OpenLedger, OpenScatter, OpenSoftware, LocatePath, OpenClean }
+
+public enum ReminderLevel { Red, Amber, Grey }
