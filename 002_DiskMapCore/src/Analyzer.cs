@@ -1,9 +1,6 @@
 namespace DiskMap.Core;
 
 // ─── Results ──────────────────────────────────────────────────────────────
-/// <summary>节点相对上期的变化：没动 / 长大 / 缩小 / 新增（Δ = 现在 − 上次）。</summary>
-public enum ChangeKind { Unchanged, Grew, Shrank, New }
-
 /// <summary>一处上涨：某节点比上期多了多少。</summary>
 public sealed record Change(string Path, string Name, ChangeKind Kind, long Delta, long Size);
 

@@ -112,7 +112,7 @@ public static class Ops
             bool ok; string err; string dest;
             if (op.Kind == OpKind.Move) { dest = op.Target ?? ""; ok = Move(op.Source, dest, out err); }
             else if (op.Kind == OpKind.Quarantine) { dest = Path.Combine(QuarantineRoot, DateTime.Now.ToString("yyyyMMdd-HHmmss"), op.Source.TrimEnd('\\', '/').Replace(":\\", "_").Replace('\\', '_')); ok = Move(op.Source, dest, out err); }
-            else if (op.Kind == OpKind.EmptyRecycle) { dest = "(recycle bin)"; ok = EmptyBinOf(op.Source, out err); }
+            else if (op.Kind == OpKind.EmptyRecycleBin) { dest = "(recycle bin)"; ok = EmptyBinOf(op.Source, out err); }
             else if (op.Kind == OpKind.RemoveDir) { dest = "(removed)"; ok = RemoveDirIfEmpty(op.Source, out err); }
             else continue;
             // Only successful steps are logged; failures appear only in the returned list.
@@ -145,7 +145,7 @@ public static class Ops
         var log = LoadLog();
         // Newest first, so later steps are undone before the earlier ones. RemoveDir entries count
         // toward count.
-        var recent = log.Where(e => e.Kind != OpKind.EmptyRecycle).Reverse().Take(count).ToList();
+        var recent = log.Where(e => e.Kind != OpKind.EmptyRecycleBin).Reverse().Take(count).ToList();
         int done = 0; var fail = new List<string>();
         foreach (var e in recent)
         {
@@ -179,7 +179,7 @@ public static class Ops
         var batch = LatestBatch();
         if (batch == null) return (0, new() { "没有可撤回的批次" });
         var log = LoadLog();
-        var entries = log.Where(e => e.Batch == batch && e.Kind != OpKind.EmptyRecycle).Reverse().ToList();
+        var entries = log.Where(e => e.Batch == batch && e.Kind != OpKind.EmptyRecycleBin).Reverse().ToList();
         int done = 0; var fail = new List<string>();
         foreach (var e in entries)
         {
