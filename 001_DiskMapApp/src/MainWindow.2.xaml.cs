@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using DiskMap.Controls;
 using DiskMap.Core;
 using DiskMap.Windows;
 using Microsoft.Win32;
@@ -149,7 +148,7 @@ public partial class MainWindow
         {
             ChangeKind.Added => ("新增", "#E7F4EF", "#0F6E56", "新出现 " + Fmt.Size(c.Size)),
             ChangeKind.Grew => ("增长", "#FBF3DA", "#8A6D1D", "+" + Fmt.Size(c.Delta)),
-            ChangeKind.Shrank => ("减少", "#EAF2FB", "#2B5C8A", "-" + Fmt.Size(-c.Delta)),
+            ChangeKind.Decreased => ("减少", "#EAF2FB", "#2B5C8A", "-" + Fmt.Size(-c.Delta)),
             _ => ("消失", "#FCEBEB", "#A32D2D", "释放 " + Fmt.Size(-c.Delta)),
         };
         var panel = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(0, 3, 0, 3), Tag = c };
@@ -298,7 +297,7 @@ public partial class MainWindow
                 long net = entries.Sum(x => x.Delta);
                 AddReminder(ReminderLevel.Advisory, "今天有新的空间变动",
                     $"本次记录 {entries.Count} 条 · 净 {(net >= 0 ? "+" : "-")}{Fmt.Size(Math.Abs(net))}",
-                    ReminderAction.OpenLedger, Key: "ledger:" + DateTime.Today.ToString("yyyyMMdd"));
+                    ReminderAction.OpenLedger, key: "ledger:" + DateTime.Today.ToString("yyyyMMdd"));
             }
             // The ledger view is rebuilt only when it is open and something new was recorded.
             if (entries.Count > 0 && DockShows("ledger")) RefreshLedger();

@@ -24,14 +24,14 @@ public partial class MainWindow : Window
     {
         SoftList.Items.Clear();
         // 按体积从大到小排列
-        foreach (var a in _apps.OrderByDescending(a => AppSize(a.Name) ?? 0).Take(120))
+        foreach (var a in _apps.OrderByDescending(a => FootprintSize(a.Name) ?? 0).Take(120))
         {
             var row = new StackPanel { Margin = new Thickness(0, 3, 0, 3), Tag = a };
 
             var top = new StackPanel { Orientation = Orientation.Horizontal };
             top.Children.Add(new TextBlock { Text = a.Name, FontWeight = FontWeights.Medium, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 260, TextTrimming = TextTrimming.CharacterEllipsis });
 
-            var size = AppSize(a.Name);
+            var size = FootprintSize(a.Name);
             if (size is long sz)
                 top.Children.Add(new TextBlock { Text = "  " + Fmt.Size(sz), Foreground = Muted, VerticalAlignment = VerticalAlignment.Center });
 

@@ -215,17 +215,17 @@ public partial class MainWindow : Window
         if (selected.Count == 0) { CleanResult.Text = "请先勾选要操作的项目"; return; }
         // Each click gets a fresh batch id that groups all of its plans, so one undo reverts the
         // whole click. The "N" format gives 32 hex digits without hyphens.
-        var (n, fails) = Ops.Execute(selected, dryRun: false, batchId: Guid.NewGuid().ToString("N"));
+        var (n, fails) = Ops.Execute(selected, dryRun: false, batch: Guid.NewGuid().ToString("N"));
         CleanResult.Text = fails.Count == 0 ? $"已执行 {n} 条，全部可撤销" : $"已执行 {n} 条，失败 {fails.Count}：{fails[0]}";
         // A rescan after executing makes the sizes reflect the change.
-        StartScan(keepMap: true);
+        StartScan(replaceExisting: true);
     }
 
     private void UndoClick(object sender, RoutedEventArgs e)
     {
         var (n, fails) = Ops.UndoLatestBatch();
         CleanResult.Text = fails.Count == 0 ? $"已撤销 {n} 条" : $"撤销 {n} 条，失败 {fails.Count}：{fails[0]}";
-        StartScan(keepMap: true);
+        StartScan(replaceExisting: true);
     }
 
     private void MergeBtnClick(object sender, RoutedEventArgs e)
@@ -303,10 +303,10 @@ public partial class MainWindow : Window
     {
         var sel = SelectedMergeGroups();
         if (sel.Count == 0) { MergeResult.Text = "先勾选要合并的组"; return; }
-        var (n, fails) = Ops.Execute(BuildMergePlans(sel), dryRun: false, batchId: Guid.NewGuid().ToString("N"));
+        var (n, fails) = Ops.Execute(BuildMergePlans(sel), dryRun: false, batch: Guid.NewGuid().ToString("N"));
         // Only a run with no failures closes the dock and rescans. On any failure the dock stays
         // open so the first failure stays readable, and no rescan happens.
-        if (fails.Count == 0) { MergeResult.Text = $"已执行 {n} 条，全部可撤销"; CloseDock(); StartScan(keepMap: true); }
+        if (fails.Count == 0) { MergeResult.Text = $"已执行 {n} 条，全部可撤销"; CloseDock(); StartScan(replaceExisting: true); }
         else MergeResult.Text = $"已执行 {n} 条，失败/跳过 {fails.Count}：{fails[0]}";
     }
 
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
         // most recent batch, whichever panel ran it.
         var (n, fails) = Ops.UndoLatestBatch();
         MergeResult.Text = fails.Count == 0 ? $"已撤销 {n} 条" : $"撤销 {n} 条，失败 {fails.Count}：{fails[0]}";
-        StartScan(keepMap: true);
+        StartScan(replaceExisting: true);
     }
 
     // 点某软件 → 地图下钻到它占用最大的那处，并关掉弹层
