@@ -209,11 +209,11 @@ namespace DiskMap.App
             {
                 var b = new Button { Content = r.Action switch
                     {
-                        ReminderAction.Ledger => "打开账本",
-                        ReminderAction.Scatter => "打开散落度",
-                        ReminderAction.Software => "看软件",
-                        ReminderAction.Locate => "定位",
-                        ReminderAction.Clean => "去清理",
+                        ReminderAction.OpenLedger => "打开账本",
+                        ReminderAction.OpenScatter => "打开散落度",
+                        ReminderAction.OpenSoftware => "看软件",
+                        ReminderAction.LocatePath => "定位",
+                        ReminderAction.OpenClean => "去清理",
                         _ => "查看"
                     }, Padding = new Thickness(8, 2, 8, 2), FontSize = 11, Margin = new Thickness(0, 0, 6, 0) };
                 var rr = r;
@@ -239,13 +239,14 @@ namespace DiskMap.App
         {
             switch (r.Action)
             {
-                case ReminderAction.Ledger: ShowDock("ledger", "变动账本 · 只记录不拦截", 560); RefreshLedger(); break;
-                case ReminderAction.Scatter: ShowDock("scatter", "散落度 · 同一软件在几处", 560); UpdateScatter(); break;
-                case ReminderAction.Software: ShowDock("soft", "软件管理", 620); break;
-                case ReminderAction.Clean: ShowDock("clean", "清理", 560); break;
+                case ReminderAction.OpenLedger: ShowDock("ledger", "变动账本 · 只记录不拦截", 560); RefreshLedger(); break;
+                case ReminderAction.OpenScatter: ShowDock("scatter", "散落度 · 同一软件在几处", 560); UpdateScatter(); break;
+                case ReminderAction.OpenSoftware: ShowDock("soft", "软件管理", 620); break;
+                case ReminderAction.OpenClean: ShowDock("clean", "清理", 560); break;
                 // Locate only shows the target in the status bar, and does nothing when the target
                 // is blank.
-                case ReminderAction.Locate: if (!string.IsNullOrWhiteSpace(r.Target)) SetStatus("定位：" + r.Target); break;
+                case ReminderAction.LocatePath: if (!string.IsNullOrWhiteSpace(r.Target)) SetStatus("定位：" + r.Target); break;
+                case ReminderAction.OpenFolder: System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{r.Target}\"") { UseShellExecute = true }); break;
             }
         }
 
@@ -389,7 +390,7 @@ namespace DiskMap.App
                 // newLetters starts as a copy of notified and only grows. Equal counts mean no
                 // drive went low for the first time today, so nothing is raised.
                 if (newLetters.Count == notified.Count) return;
-                AddReminder(ReminderLevel.Danger, "磁盘快满了", string.Join("；", warned) + "。建议先清缓存，或把新软件装到其他盘。", ReminderAction.Clean, key: "disk-low");
+                AddReminder(ReminderLevel.Danger, "磁盘快满了", string.Join("；", warned) + "。建议先清缓存，或把新软件装到其他盘。", ReminderAction.OpenClean, key: "disk-low");
                 _gateway?.State("alert");
                 SaveThresholdNotified(newLetters);
                 // Drives are queried a second time. OnDiskLow fires for every drive under the

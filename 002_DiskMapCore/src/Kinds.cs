@@ -5,6 +5,6 @@ namespace DiskMap.Core;
 /// </summary>
 public enum OpKind { Move, Quarantine, EmptyRecycleBin, RemoveDir }
 
-public enum ReminderAction { None, OpenLedger, OpenScatter, OpenSoftware, LocatePath, OpenClean }
+public enum ReminderAction { None, OpenLedger, OpenScatter, OpenSoftware, LocatePath, OpenClean, OpenFolder }
 
-public enum ReminderLevel { Red, Amber, Grey }
+public enum ReminderLevel { Danger, Data, Advisory, Notable, Routine, Info, Observe }

@@ -1,0 +1,36 @@
+using System.Text.Json;
+
+namespace DiskMap.Core;
+
+/// <summary>一次散落度记录：什么时候、散落度多少。</summary>
+public sealed record ScatterRecord(DateTime At, double Scale, int Apps, int Locations, int Scattered);
+
+/// <summary>散落度历史（%LOCALAPPDATA%\DiskMap\scatter-history.jsonl，一行一条）。全部 best-effort，绝不抛。</summary>
+public static class ScatterHistory
+{
+    static string FilePath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiskMap", "scatter-history.jsonl");
+
+    /// <summary>最近一条记录；没有或读不出 → null。</summary>
+    public static ScatterRecord? Last()
+    {
+        try
+        {
+            if (!File.Exists(FilePath)) return null;
+            var line = File.ReadLines(FilePath).LastOrDefault(l => !string.IsNullOrWhiteSpace(l));
+            return line is null ? null : JsonSerializer.Deserialize<ScatterRecord>(line);
+        }
+        catch { return null; }
+    }
+
+    public static void Append(ScatterReport report)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            var r = new ScatterRecord(DateTime.Now, report.Scale, report.Apps, report.Locations, report.Scattered);
+            File.AppendAllText(FilePath, JsonSerializer.Serialize(r) + Environment.NewLine);
+        }
+        catch { /* 静默 */ }
+    }
+}
