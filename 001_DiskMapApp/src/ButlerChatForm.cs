@@ -1,4 +1,6 @@
+using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
 namespace DiskMap.App;
