@@ -21,7 +21,6 @@ public sealed class ButlerForm : Form
     public event Action<string>? AskSubmitted;
 
     private readonly Panel _card;
-    private readonly Label _stateLabel;
     private readonly Panel _diskBars;
     private readonly Label _observation;
     private readonly PetButton _open, _scan;
@@ -30,6 +29,7 @@ public sealed class ButlerForm : Form
     private ButlerChatForm? _chat;
     private Image? _art;
     private Color _stateColor = PetSkin.Ink.Accent;
+    private string _stateText = "待命";
     private List<(string Letter, int UsedPct, long Free)> _disks = new();
     private bool _wanted;          // only an explicit Show or toggle makes the cat visible
     private bool _confirmPending;  // a confirm bubble is waiting for an answer
@@ -58,8 +58,6 @@ public sealed class ButlerForm : Form
         // The card is the cat: drawn with its state colour as the border.
         _card = new Panel { Location = new Point(6, 6), Size = new Size(72, 98), Cursor = Cursors.Hand };
         _card.Paint += PaintCard;
-        _stateLabel = new Label { Text = "待命", AutoSize = false, Size = new Size(72, 16), Location = new Point(0, 80), TextAlign = ContentAlignment.MiddleCenter, Font = PetSkin.Type.Small, ForeColor = PetSkin.Ink.Secondary, BackColor = Color.Transparent };
-        _card.Controls.Add(_stateLabel);
         _card.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { _dragY = Cursor.Position.Y; _dragging = false; } };
         _card.MouseMove += (_, e) =>
         {
@@ -136,6 +134,9 @@ public sealed class ButlerForm : Form
         }
         using var pen = new Pen(_stateColor, 2);
         g.DrawPath(pen, path);
+        using var ink = new SolidBrush(_stateColor);
+        var size = g.MeasureString(_stateText, PetSkin.Type.Small);
+        g.DrawString(_stateText, PetSkin.Type.Small, ink, (_card.Width - size.Width) / 2, _card.Height - size.Height - 4);
     }
 
     private void PaintDisks(object? sender, PaintEventArgs e)
@@ -185,7 +186,7 @@ public sealed class ButlerForm : Form
 
     public void SetState(string state) => OnUi(() =>
     {
-        (_stateColor, _stateLabel.Text) = state switch
+        (_stateColor, _stateText) = state switch
         {
             "work" => (Color.FromArgb(0xC8, 0x9A, 0x2B), "扫描中…"),
             "alert" => (Color.FromArgb(0xC0, 0x39, 0x2B), "有事找你"),
@@ -337,6 +338,7 @@ public sealed class ButlerForm : Form
                 _buttons.Controls.Add(danger);
             }
             SetFoot(foot);
+            PerformLayout();
         }
 
         public void SetFoot(string? foot)

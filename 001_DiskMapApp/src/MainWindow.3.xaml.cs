@@ -205,6 +205,10 @@ public partial class MainWindow : Window
         var toDark = !App.IsDarkTheme;
         Palette.Entries = toDark ? Palette.DarkEntries : Palette.LightEntries;
         App.SwitchTheme(toDark);
+        // The legend's swatches come from Palette.Entries, so they are redrawn in the new palette.
+        LegendPanel.Children.Clear();
+        BuildLegend();
+        RefreshLegendSelection();
         UpdateNavStates();
     }
 
