@@ -25,6 +25,7 @@ public sealed class ButlerForm : Form
     private readonly Label _observation;
     private readonly PetButton _open, _scan;
     private readonly Bubble _bubble = new();
+    private readonly ButlerUiState _ui = ButlerUiState.Load();
     private readonly System.Windows.Forms.Timer _bubbleTimer = new() { Interval = 5000 };
     private ButlerChatForm? _chat;
     private Image? _art;
@@ -46,7 +47,10 @@ public sealed class ButlerForm : Form
         Font = PetSkin.Type.Body;
         Size = new Size(300, 110);
         var wa = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 800);
-        Location = new Point(wa.Right - Width - 8, wa.Top + (int)(wa.Height * 0.35));
+        // Where the cat last stood, if that is still on a screen; else the right edge at 35% height.
+        var saved = new Point(_ui.X, _ui.Y);
+        Location = _ui.X != int.MinValue && Screen.AllScreens.Any(sc => sc.WorkingArea.Contains(saved))
+            ? saved : new Point(wa.Right - Width - 8, wa.Top + (int)(wa.Height * 0.35));
 
         try
         {
@@ -71,7 +75,11 @@ public sealed class ButlerForm : Form
             _dragY = Cursor.Position.Y;
             PlaceBubble();
         };
-        _card.MouseUp += (_, e) => { if (e.Button == MouseButtons.Right) BeginToggleVisible(); };
+        _card.MouseUp += (_, e) =>
+        {
+            if (e.Button == MouseButtons.Right) BeginToggleVisible();
+            else if (_dragging) { _ui.X = Left; _ui.Y = Top; _ui.Save(); }
+        };
         _card.DoubleClick += (_, _) => { if (!_dragging) OpenMainRequested?.Invoke(); };
         Controls.Add(_card);
 
@@ -276,8 +284,9 @@ public sealed class ButlerForm : Form
 
     private void ShowBubble(string text, Action? onClick)
     {
-        // A pending confirm keeps its bubble; the notice goes to the observation line instead.
-        if (_confirmPending) { _observation.Text = text; return; }
+        // A pending confirm keeps its bubble, and do-not-disturb keeps the cat quiet: the notice goes to the
+        // observation line instead.
+        if (_confirmPending || _ui.Dnd) { _observation.Text = text; return; }
         _bubble.Set(text, onClick, null, null, null, null, null);
         PlaceBubble();
         if (Visible) _bubble.Show();

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         var upd = new System.Windows.Forms.ToolStripMenuItem("检查更新");
         upd.Click += (_, _) => CheckForUpdates();
         var butlerCat = new System.Windows.Forms.ToolStripMenuItem("管家猫 显示/隐藏");
-        butlerCat.Click += (_, _) => _butler?.BeginToggleVisible();
+        butlerCat.Click += (_, _) => { if (_butler is { Visible: false }) SetButlerHidden(false); _butler?.BeginToggleVisible(); };
         var quit = new System.Windows.Forms.ToolStripMenuItem("退出");
         // The flag must be set before Close, or OnClosing cancels the close and only hides the
         // window.
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
     {
         if (_butler is null) return;
         // The butler is made visible first so the chat never opens on a hidden form.
-        if (!_butler.Visible) _butler.BeginToggleVisible();
+        if (!_butler.Visible) { SetButlerHidden(false); _butler.BeginToggleVisible(); }
         _butler.ToggleChat();
     }
 

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace DiskMap.Core;
 
 /// <summary>一次散落度记录：什么时候、散落度多少。</summary>
-public sealed record ScatterRecord(DateTime At, double Scale, int Apps, int Locations, int Scattered);
+public sealed record ScatterRecord(DateTime At, double Scale);
 
 /// <summary>散落度历史（%LOCALAPPDATA%\DiskMap\scatter-history.jsonl，一行一条）。全部 best-effort，绝不抛。</summary>
 public static class ScatterHistory
@@ -28,7 +28,7 @@ public static class ScatterHistory
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            var r = new ScatterRecord(DateTime.Now, report.Scale, report.Apps, report.Locations, report.Scattered);
+            var r = new ScatterRecord(DateTime.Now, report.Scale);
             File.AppendAllText(FilePath, JsonSerializer.Serialize(r) + Environment.NewLine);
         }
         catch { /* 静默 */ }
