@@ -241,14 +241,15 @@ public partial class MainWindow
                 foreach (var name in Inventory.ProgramFilesRoots())
                     index.AddName(name, name, "Program Files 目录名");
 
-                List<SoftwareFootprint> footprints = AttributionEngine.Build(root, index);
-                footprints = AttributionEngine.ApplyOverrides(footprints, root, _overrides);
+                List<SoftwareFootprint> built = AttributionEngine.Build(root, index);
+                var footprints = AttributionEngine.ApplyOverrides(built, root, _overrides);
 
                 // _footprints and the controls belong to the UI thread, so the result is
                 // marshalled back. The failure message in the catch below is sent back the same
                 // way.
                 Dispatcher.Invoke(() =>
                 {
+                    _builtFootprints = built;
                     _footprints = footprints;
                     RefreshAttrUi(root);
                 });
@@ -409,7 +410,8 @@ public partial class MainWindow
             return;
 
         var (n, errs) = Ops.Execute(new[]
-        { new OpPlan(OpKind.Quarantine, entry.Path, null, Math.Abs(entry.Delta), "账本审核：移走", true) });
+        { new OpPlan(OpKind.Quarantine, entry.Path, null, Math.Abs(entry.Delta), "账本审核：移走", true) },
+            batch: Guid.NewGuid().ToString("N"));
         bool ok = n > 0;
         // On failure the status goes back to pending, so the entry stays in the review list.
         LedgerStore.SetStatus(DateOnly.FromDateTime(entry.At), entry.Path, ok ? "moved" : "pending");
@@ -430,7 +432,7 @@ public partial class MainWindow
         {
             ScatterMetric.Text = scatter.Metric;
             // The previous record is read before this scan is appended, so the delta compares
-            // against the last run.
+            // against the last recorded figure.
             var last = ScatterHistory.Last();
             ScatterDelta.Text = last == null
                 ? $"首次记录 · {scatter.Locations} 处安装落点 / {scatter.Apps} 个软件（其余只落在 AppData，不计入口径）"

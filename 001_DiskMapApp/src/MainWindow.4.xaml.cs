@@ -178,7 +178,8 @@ public partial class MainWindow
             else Map.GoBack();
             e.Handled = true;
         }
-        else if (e.Key == Key.Back)
+        // Backspace from a text box (AgentInput, SoftTarget, the merge name) is left to the box.
+        else if (e.Key == Key.Back && e.OriginalSource is not System.Windows.Controls.Primitives.TextBoxBase)
         {
             Map.GoBack(); e.Handled = true;
         }

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         // saved.
         if (root is not null && _footprints.Count > 0)
         {
-            _footprints = AttributionEngine.ApplyOverrides(_footprints, root, _overrides);
+            _footprints = AttributionEngine.ApplyOverrides(_builtFootprints, root, _overrides);
             RefreshAttrUi(root);
         }
         // A result of "-" is shown as unknown source.

@@ -241,8 +241,8 @@ namespace DiskMap.App
             {
                 case ReminderAction.OpenLedger: ShowDock("ledger", "变动账本 · 只记录不拦截", 560); RefreshLedger(); break;
                 case ReminderAction.OpenScatter: ShowDock("scatter", "散落度 · 同一软件在几处", 560); UpdateScatter(); break;
-                case ReminderAction.OpenSoftware: ShowDock("soft", "软件管理", 620); break;
-                case ReminderAction.OpenClean: ShowDock("clean", "清理", 560); break;
+                case ReminderAction.OpenSoftware: if (!DockShows("soft")) SoftBtnClick(this, new RoutedEventArgs()); break;
+                case ReminderAction.OpenClean: if (!DockShows("clean")) CleanBtnClick(this, new RoutedEventArgs()); break;
                 // Locate only shows the target in the status bar, and does nothing when the target
                 // is blank.
                 case ReminderAction.LocatePath: if (!string.IsNullOrWhiteSpace(r.Target)) SetStatus("定位：" + r.Target); break;

@@ -18,6 +18,9 @@ public partial class MainWindow : Window
     private readonly List<TreeNode> _hits = new();
     private readonly Dictionary<string, Attribution> _attr = new(StringComparer.OrdinalIgnoreCase);
     private List<SoftwareFootprint> _footprints = new();
+    // Footprints as AttributionEngine.Build made them, before overrides: a cleared correction
+    // is reapplied from these.
+    private List<SoftwareFootprint> _builtFootprints = new();
     private List<Change> _lastChanges = new();
     private CancellationTokenSource? _scanCts;
     private volatile bool _scanRunning;
@@ -70,11 +73,11 @@ public partial class MainWindow : Window
         Loaded += OnLoaded;
         Closed += (_, _) => _scanCts?.Cancel();
 
-        _searchDebounce.Tick += (_, _) => RunSearch();
+        _searchDebounce.Tick += (_, _) => { _searchDebounce.Stop(); RunSearch(); };
         // Restarting the timer on every keystroke means the search runs only 180 ms after the last
         // one.
         SearchBox.TextChanged += (_, _) => { _searchDebounce.Stop(); _searchDebounce.Start(); };
-        SearchBox.KeyDown += SearchBoxKeyDown;
+        SearchBox.PreviewKeyDown += SearchBoxKeyDown;
         SearchResults.SelectionChanged += SearchResultsChanged;
         SearchResults.KeyDown += (_, e) =>
         {

@@ -142,6 +142,9 @@ public sealed class MapView : FrameworkElement
         _kbf = null;
         _selected.Clear();
         _highlight = Current;
+        // Only children are laid out, so a target without children is shown inside its parent,
+        // ringed, the way GoBack rings the level it leaves.
+        if (!Current.HasChildren && _stack.Count > 1) _stack.Pop();
         Relayout();
         StartHighlightTimer();
         NavigationChanged?.Invoke();

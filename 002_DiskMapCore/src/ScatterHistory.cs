@@ -23,8 +23,11 @@ public static class ScatterHistory
         catch { return null; }
     }
 
+    /// <summary>记下这次散落度。没有软件的报告、与上一条相同的散落度都不记，
+    /// 所以"上次"和"持平（X 起）"指的是散落度最近一次变化。</summary>
     public static void Append(ScatterReport report)
     {
+        if (report.Apps == 0 || Last()?.Scale == report.Scale) return;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);

@@ -75,7 +75,10 @@ public class AttributionTests
         var last = ScatterHistory.Last()!;                   // second run sees the first's scale
         Assert.Equal(0.5, last.Scale);
         Assert.True((DateTime.Now - last.At).TotalMinutes < 1);
+        ScatterHistory.Append(scatter);                      // same figure, and no apps: not recorded
         ScatterHistory.Append(ScatterAnalyzer.Build([]));
-        Assert.Equal(0, ScatterHistory.Last()!.Scale);
+        Assert.Single(File.ReadAllLines(file));
+        ScatterHistory.Append(scatter with { Scale = 1 });
+        Assert.Equal(1, ScatterHistory.Last()!.Scale);
     }
 }
