@@ -22,16 +22,18 @@ public static class AttributionOverrides
     // ------------------------------------------------------------- 读写
 
     /// <summary>path（TrimEnd('\\')）→ 软件名；值为 "-" 表示强制归入“来源不明”。空表 = 没有覆盖。</summary>
-    public static Dictionary<string, string> Load()
+    public static Dictionary<string, string> Load(bool forWrite = false)
     {
         try
         {
             // A missing, unreadable or malformed file all yield an empty map, i.e. no overrides.
+            // Set and Clear pass forWrite: a file they can't read throws instead, so it is never
+            // overwritten with only their one change.
             if (!File.Exists(FilePath)) return new Dictionary<string, string>();
             return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath), Opts)
                    ?? new Dictionary<string, string>();
         }
-        catch { return new Dictionary<string, string>(); }
+        catch when (!forWrite) { return new Dictionary<string, string>(); }
     }
 
     public static void Save(Dictionary<string, string> map)
@@ -50,8 +52,9 @@ public static class AttributionOverrides
     /// <summary>用户强制选择：把该节点记为归属软件名（或 "-"=来源不明）。</summary>
     public static void Set(string path, string software)
     {
-        // Every change reloads and rewrites the whole file.
-        var map = Load();
+        // Every change reloads and rewrites the whole file; one that can't be read is left alone.
+        Dictionary<string, string> map;
+        try { map = Load(forWrite: true); } catch { return; }
         // A blank name is stored as the unknown marker. Only trailing backslashes are trimmed from
         // the key.
         map[path.TrimEnd('\\')] = string.IsNullOrWhiteSpace(software) ? UnknownMarker : software;
@@ -61,7 +64,8 @@ public static class AttributionOverrides
     /// <summary>清除该节点的覆盖：（重新）采用规则判定。</summary>
     public static void Clear(string path)
     {
-        var map = Load();
+        Dictionary<string, string> map;
+        try { map = Load(forWrite: true); } catch { return; }
         map.Remove(path.TrimEnd('\\'));
         Save(map);
     }

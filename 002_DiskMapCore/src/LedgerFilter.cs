@@ -73,7 +73,7 @@ public static class LedgerFilter
         foreach (var e in entries.OrderByDescending(x => x.Path.Length))
         {
             // skip an entry when an already kept, longer entry lies beneath it
-            var self = e.Path.TrimEnd('*');
+            var self = e.Path.TrimEnd('*').TrimEnd('\\');   // a window "C:\Users\bob\*" tests as "C:\Users\bob"
             if (!res.Any(k => k.Path.TrimEnd('*').StartsWith(self + @"\", StringComparison.OrdinalIgnoreCase)))
                 res.Add(e);
         }

@@ -50,7 +50,8 @@ public static class ReminderStore {
             if (!File.Exists(FilePath)) return list;
             foreach (var line in File.ReadAllLines(FilePath)) {
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                var r = JsonSerializer.Deserialize<Reminder>(line, Opts);
+                Reminder? r;
+                try { r = JsonSerializer.Deserialize<Reminder>(line, Opts); } catch (JsonException) { continue; }
                 // A line holding the JSON literal null yields no entry.
                 if (r != null) list.Add(r);
             }
@@ -68,7 +69,8 @@ public static class ReminderStore {
             if (!File.Exists(ReadPath)) return set;
             foreach (var line in File.ReadAllLines(ReadPath)) {
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                var k = JsonSerializer.Deserialize<string>(line, Opts);
+                string? k;
+                try { k = JsonSerializer.Deserialize<string>(line, Opts); } catch (JsonException) { continue; }
                 if (!string.IsNullOrWhiteSpace(k)) set.Add(k);
             }
         } catch { /* 静默 */ }

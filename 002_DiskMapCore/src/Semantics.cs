@@ -10,15 +10,15 @@ public static class Semantics
 {
     /// <summary>
     /// The first matching rule wins. The first three match whole names only; the rest match
-    /// substrings. "documents" is therefore user, never personal, and "gamecache" is game, not
-    /// temp.
+    /// substrings, except "ea", which must stand as a word. "documents" is therefore user, never
+    /// personal, and "gamecache" is game, not temp.
     /// </summary>
     private static readonly (Regex Pattern, string Kind)[] Rules =
     {
         (Rx(@"^(windows|winsxs|system32|syswow64|programdata|system volume information|perflogs|recovery)$"), "system"),
         (Rx(@"^(program files|program files \(x86\)|windowsapps|common files|package cache|installer|softwares?|apps?|programs?)$"), "program"),
         (Rx(@"^(users|appdata|local|roaming|locallow|public|desktop|documents|contacts|links|searches)$"), "user"),
-        (Rx(@"(games?|steam|steamlibrary|wegame|epic|uplay|ea|tencent|tslgame|pubg)"), "game"),
+        (Rx(@"(games?|steam|steamlibrary|wegame|epic|uplay|\bea\b|tencent|tslgame|pubg)"), "game"),
         (Rx(@"(temp|tmp|cache|caches|logs|log|\.pnpm-store|npm-cache|qycache|symbols|onedrivetemp|_mei|crash|dumps)"), "temp"),
         (Rx(@"(\$recycle\.bin|\$recycler)"), "trash"),
         (Rx(@"(project|projects|dev|devtools|workspace|workspaces|code|src|git|svn|repo|node_modules|venv|\.venv|lib|bin)"), "code"),

@@ -36,7 +36,8 @@ public static class LedgerStore
             // The day file comes from the date part of e.At as given, with no time-zone
             // conversion.
             var day = DateOnly.FromDateTime(e.At);
-            var list = LoadDay(day);
+            // A day file that can't be read throws here and is left as it is.
+            var list = LoadDay(day, forWrite: true);
             // upsert by path: same day, same path accumulates Δ and keeps the larger file count
             var idx = list.FindIndex(x => string.Equals(x.Path, e.Path, StringComparison.OrdinalIgnoreCase));
             // A repeat path on the same day takes the newer time and sums the deltas: +30 MB then
@@ -53,7 +54,7 @@ public static class LedgerStore
         catch { /* non-critical: ledger writing failure must not block cleanup/quarantine */ }
     }
 
-    public static List<LedgerEntry> LoadDay(DateOnly day)
+    public static List<LedgerEntry> LoadDay(DateOnly day, bool forWrite = false)
     {
         try
         {
@@ -61,11 +62,12 @@ public static class LedgerStore
             // A missing day file means an empty day, not an error.
             if (!File.Exists(file)) return new List<LedgerEntry>();
             var list = new List<LedgerEntry>();
+            // A malformed line, e.g. from an interrupted write, is skipped; the rest still count.
             foreach (var line in File.ReadAllLines(file))
-                if (!string.IsNullOrWhiteSpace(line)) { var x = JsonSerializer.Deserialize<LedgerEntry>(line, Opts); if (x != null) list.Add(x); }
+                if (!string.IsNullOrWhiteSpace(line)) { LedgerEntry? x; try { x = JsonSerializer.Deserialize<LedgerEntry>(line, Opts); } catch (JsonException) { continue; } if (x != null) list.Add(x); }
             return list;
         }
-        catch { return new List<LedgerEntry>(); }
+        catch when (!forWrite) { return new List<LedgerEntry>(); }
     }
 
     // All existing ledger days (for range queries), newest first
@@ -104,20 +106,22 @@ public static class LedgerStore
             foreach (var line in File.ReadAllLines(StatusFile))
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                var x = JsonSerializer.Deserialize<LedgerStatusEvent>(line, Opts);
+                LedgerStatusEvent? x;
+                try { x = JsonSerializer.Deserialize<LedgerStatusEvent>(line, Opts); } catch (JsonException) { continue; }
                 // Later lines overwrite earlier ones, so the newest event for a path wins whatever
                 // day it names.
                 if (x != null) map[x.Path] = x.Status;
             }
         }
-        catch { /* a corrupted file keeps what was read so far, never affects main flow */ }
+        catch { /* a corrupted line is skipped above; an unreadable file keeps what was read so far, never affects main flow */ }
         return map;
     }
 
-    public static List<LedgerRule> Rules()
+    public static List<LedgerRule> Rules(bool forWrite = false)
     {
         try { return File.Exists(RulesFile) ? JsonSerializer.Deserialize<List<LedgerRule>>(File.ReadAllText(RulesFile), Opts) ?? new() : new(); }
-        catch { return new(); }
+        // AddRule passes forWrite, so a rules file it can't read throws instead of being overwritten.
+        catch when (!forWrite) { return new(); }
     }
 
     public static void AddRule(string prefix, string label)
@@ -125,7 +129,7 @@ public static class LedgerStore
         try
         {
             Directory.CreateDirectory(Dir);
-            var rules = Rules();
+            var rules = Rules(forWrite: true);
             // A prefix that already exists, in any letter case, is kept with its original label,
             // and the new one is dropped.
             if (rules.Any(r => string.Equals(r.Prefix, prefix, StringComparison.OrdinalIgnoreCase))) return;

@@ -54,6 +54,12 @@ public class AttributionTests
         AttributionOverrides.Clear(@"C:\Nowhere");
         Assert.Empty(AttributionOverrides.Load());
         Assert.Same(fp, AttributionEngine.ApplyOverrides(fp, root, AttributionOverrides.Load()));
+
+        var file = Path.Combine(Data, "attr-overrides.json");
+        File.WriteAllText(file, "{ \"D:\\\\Software\\\\Zed\": \"Ac");    // cut off mid-write: left alone, not overwritten
+        AttributionOverrides.Set(@"C:\Nowhere", "Ghost");
+        Assert.Equal("{ \"D:\\\\Software\\\\Zed\": \"Ac", File.ReadAllText(file));
+        File.Delete(file);
     }
 
     [Fact]

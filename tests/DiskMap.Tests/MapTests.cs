@@ -37,6 +37,7 @@ public class MapTests
              Semantics.Classify("SteamLibrary"), Semantics.Classify("npm-cache"), Semantics.Classify("$Recycle.Bin"),
              Semantics.Classify("node_modules"), Semantics.Classify("Downloads"), Semantics.Classify("Foo")));
         Assert.Equal("game", Semantics.Classify("gamecache"));                // the first matching rule wins
+        Assert.Equal(("game", null), (Semantics.Classify("EA Desktop"), Semantics.Classify("Research")));
         Assert.Equal(("512 B", "1.5 KB", "20 KB", "1,024 TB"), (Fmt.Size(512), Fmt.Size(1536), Fmt.Size(20480), Fmt.Size(1L << 50)));
         Assert.Equal("#111827", Palette.PickTextHex("other"));
         Assert.Equal(Palette.Hex("other"), Palette.Hex("no-such-kind"));

@@ -24,15 +24,19 @@ public class StoreTests
         var entries = LedgerFilter.Build(changes, day);
         Assert.Equal(new[] { (@"C:\Tools\Big", 300 * MB), (@"C:\Users\bob\*", 53 * MB) }, entries.Select(e => (e.Path, e.Delta)));
         foreach (var e in entries) LedgerStore.Upsert(e);
+        File.AppendAllText(LedgerStore.DayFile(DateOnly.FromDateTime(day)), "{\"At\":\"2026-03\n");   // a line cut off mid-write is skipped
         LedgerStore.Upsert(entries[0] with { Delta = -100 * MB });     // same day, same path: deltas add up
 
         var d = DateOnly.FromDateTime(day);
         Assert.Equal(200 * MB, LedgerStore.LoadDay(d).Single(e => e.Path == @"C:\Tools\Big").Delta);
+        using (new FileStream(LedgerStore.DayFile(d), FileMode.Open, FileAccess.Read, FileShare.None))
+            LedgerStore.Upsert(entries[0]);                                // a locked day file is left as it is
         var sum = LedgerStore.Summarize(d);
         Assert.Equal((253 * MB, 2, 0, 0, 2), (sum.Net, sum.Pending, sum.Reviewed, sum.Muted, sum.Count));
         Assert.Contains(d, LedgerStore.Days());
 
         LedgerStore.SetStatus(d, @"C:\Tools\Big", "ack");
+        File.AppendAllText(Path.Combine(LedgerStore.Dir, "status.jsonl"), "{\"At\":\n");
         LedgerStore.SetStatus(d, @"C:\Users\bob\*", "pending");
         LedgerStore.SetStatus(d, @"C:\Users\bob\*", "allowed");           // the newest event wins
         Assert.Equal("allowed", LedgerStore.StatusMap()[@"C:\Users\bob\*"]);
@@ -43,6 +47,11 @@ public class StoreTests
         LedgerStore.AddRule(@"c:\tools\", "again");                       // same prefix in another case is not added
         Assert.Equal("Big", Assert.Single(LedgerStore.Rules()).Label);
         Assert.DoesNotContain(LedgerFilter.Build(changes, day, LedgerStore.Rules()), e => e.Path.StartsWith(@"C:\Tools\"));
+        var rulesFile = Path.Combine(LedgerStore.Dir, "rules.json");
+        File.WriteAllText(rulesFile, File.ReadAllText(rulesFile)[..^3]);   // cut off mid-write: left alone, not overwritten
+        var cut = File.ReadAllText(rulesFile);
+        LedgerStore.AddRule(@"C:\Other\", "Other");
+        Assert.Equal(cut, File.ReadAllText(rulesFile));
     }
 
     [Fact]
@@ -61,6 +70,7 @@ public class StoreTests
         foreach (var f in Directory.Exists(ReminderStore.Dir) ? Directory.GetFiles(ReminderStore.Dir) : []) File.Delete(f);
         var now = DateTime.Now;
         ReminderStore.Add(new Reminder(now, ReminderLevel.Danger, "磁盘快满了", "C: 只剩 5 GB", ReminderAction.OpenClean, "", "disk-low"));
+        File.AppendAllText(Path.Combine(ReminderStore.Dir, "reminders.jsonl"), "{\"At\":\n");   // a line cut off mid-write is skipped
         ReminderStore.Add(new Reminder(now, ReminderLevel.Info, "扫描完成", ""));
         ReminderStore.Add(new Reminder(now.AddDays(-40), ReminderLevel.Observe, "旧观察", ""));
 
@@ -70,6 +80,7 @@ public class StoreTests
         var danger = ReminderStore.Load()[0];
         Assert.Equal((ReminderLevel.Danger, ReminderAction.OpenClean), (danger.Level, danger.Action));
 
+        File.AppendAllText(Path.Combine(ReminderStore.Dir, "reminders-read.jsonl"), "\"disk-\n");
         ReminderStore.MarkRead(danger);
         Assert.Contains("disk-low", ReminderStore.ReadKeys());
         ReminderStore.ClearRead();
