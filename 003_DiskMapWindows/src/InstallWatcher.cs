@@ -57,7 +57,7 @@ public sealed class InstallWatcher : IDisposable
     public event Action<InstallEvent>? SystemInstallSuspect; // 系统级安装嫌疑（"杀安装"路径）
 
     // 安装进程建议"杀安装"时标记路径，避免 OnCreated 已经推过一条相同建议
-    public void MarkHandled(string path) => _handled.Add(path.TrimEnd('\\'));
+    public void MarkHandled(string path) { lock (_gate) _handled.Add(path.TrimEnd('\\')); }
 
     public InstallWatcher()
     {

@@ -56,11 +56,13 @@ public static class Ops
             if (Directory.Exists(dst) || File.Exists(dst)) { error = "目标已存在，拒绝覆盖：" + dst; return false; }
             Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
             // Across volumes the source is deleted only after the copy succeeds, so a failed copy
-            // leaves the original in place.
-            if (File.Exists(src)) { if (SameRoot(src,dst)) File.Move(src,dst); else { File.Copy(src,dst,false); File.Delete(src); } return true; }
+            // leaves the original in place. If the source then can't be deleted (a locked file),
+            // the copy is taken back and a folder's deleted files are restored from it, so the step
+            // fails whole and can be retried.
+            if (File.Exists(src)) { if (SameRoot(src,dst)) File.Move(src,dst); else { File.Copy(src,dst,false); try { File.Delete(src); } catch { File.Delete(dst); throw; } } return true; }
             if (!Directory.Exists(src)) { error = "源不存在"; return false; }
             if (SameRoot(src, dst)) Directory.Move(src, dst);
-            else { try { CopyDir(src, dst); } catch { try { Directory.Delete(dst, true); } catch { } throw; } Directory.Delete(src, true); }
+            else { try { CopyDir(src, dst); } catch { try { Directory.Delete(dst, true); } catch { } throw; } try { Directory.Delete(src, true); } catch { CopyDir(dst, src); Directory.Delete(dst, true); throw; } }
             return true;
         }
         catch (Exception e) { error = e.Message; return false; }
@@ -71,10 +73,11 @@ public static class Ops
     /// </summary>
     private static bool SameRoot(string a, string b) => string.Equals(Path.GetPathRoot(a), Path.GetPathRoot(b), StringComparison.OrdinalIgnoreCase);
     // 兼容跨卷的手工拷贝，避免 Directory.Move 只支持同卷导致归并整个失败。
+    // Files already at the target are kept; only a restore into a partly deleted source meets any.
     private static void CopyDir(string src, string dst)
     {
         Directory.CreateDirectory(dst);
-        foreach (var f in Directory.EnumerateFiles(src)) File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), false);
+        foreach (var f in Directory.EnumerateFiles(src)) { var t = Path.Combine(dst, Path.GetFileName(f)); if (!File.Exists(t)) File.Copy(f, t, false); }
         foreach (var d in Directory.EnumerateDirectories(src)) CopyDir(d, Path.Combine(dst, Path.GetFileName(d)));
     }
 

@@ -61,7 +61,7 @@ public static class SysMonitor
     private static string? Reg(string key, string value)
     {
         // Returns null when the key is missing, when the value is not a string, or on any error.
-        try { return Registry.LocalMachine.OpenSubKey(key)?.GetValue(value) as string; }
+        try { using var k = Registry.LocalMachine.OpenSubKey(key); return k?.GetValue(value) as string; }
         catch { return null; }
     }
 
@@ -95,11 +95,12 @@ public static class SysMonitor
                 @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
             if (k != null)
             {
-                // Only adapter subkeys 000 to 007 are probed, and the first one with a non-empty
+                // Only adapter subkeys 0000 to 0007 are probed, and the first one with a non-empty
                 // DriverDesc wins.
                 for (int i = 0; i < 8; i++)
                 {
-                    var d = k.OpenSubKey($"{i:000}")?.GetValue("DriverDesc") as string;
+                    using var sub = k.OpenSubKey($"{i:0000}");
+                    var d = sub?.GetValue("DriverDesc") as string;
                     if (!string.IsNullOrEmpty(d)) { SaveGpu(d); return d; }
                 }
             }

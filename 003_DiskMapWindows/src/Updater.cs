@@ -31,6 +31,7 @@ public static class Updater
         if (string.IsNullOrEmpty(feedUrl)) { reason = "未配置更新源（%LOCALAPPDATA%\\DiskMap\\update-feed.txt 第一行填 feed URL）"; return null; }
         try
         {
+            if (!Secure(feedUrl)) throw new InvalidOperationException("更新源须用 HTTPS");
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
             var s = http.GetStringAsync(feedUrl).GetAwaiter().GetResult();
             using var j = JsonDocument.Parse(s);
@@ -48,6 +49,7 @@ public static class Updater
     /// <summary>下载 zip 并解压到 updates 目录，返回 EXE 路径。失败抛异常。</summary>
     public static string DownloadAndExtract(UpdateInfo info)
     {
+        if (!Secure(info.Url)) throw new InvalidOperationException("下载地址须用 HTTPS");
         var target = Path.Combine(UpdatesDir, $"DiskMap-{info.Version}");
         var exe = Path.Combine(target, "DiskMap.exe");
         if (File.Exists(exe)) return exe;            // 已下过
@@ -61,4 +63,8 @@ public static class Updater
         ZipFile.ExtractToDirectory(zipPath, target);
         return exe;
     }
+
+    /// <summary>Feed and archive come over HTTPS; plain HTTP only from this machine itself.</summary>
+    static bool Secure(string url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var u) && (u.Scheme == Uri.UriSchemeHttps || u.IsLoopback);
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using DiskMap.Core;
 using DiskMap.Windows;
 using static DiskMap.Tests.TestEnv;
@@ -101,5 +102,25 @@ public class OpsTests
         Assert.False(Ops.Move(Path.Combine(d, "none"), Path.Combine(d, "c"), out err));
         Assert.Equal("源不存在", err);
         Assert.True(File.Exists(Path.Combine(d, "a", "x")));
+
+        // A relative source and an absolute target count as two volumes. x can't be deleted, as a file held
+        // open is on Windows (root needs the immutable flag here): the step fails and leaves the source whole.
+        WriteFile(Path.Combine(d, "a", "sub", "y"), 1);
+        var x = Path.Combine(d, "a", "x");
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = d;
+        using (new FileStream(x, FileMode.Open, FileAccess.Read, FileShare.Read))
+            try
+            {
+                if (!OperatingSystem.IsWindows()) Process.Start("chattr", ["+i", x])!.WaitForExit();
+                Assert.False(Ops.Move("a", Path.Combine(d, "c"), out err));
+                Assert.False(Ops.Move(Path.Combine("a", "x"), Path.Combine(d, "z"), out err));
+                Assert.Equal((false, false, true), (Directory.Exists(Path.Combine(d, "c")), File.Exists(Path.Combine(d, "z")), File.Exists(Path.Combine(d, "a", "sub", "y"))));
+            }
+            finally
+            {
+                if (!OperatingSystem.IsWindows()) Process.Start("chattr", ["-i", x])!.WaitForExit();
+                Environment.CurrentDirectory = cwd;
+            }
     }
 }
