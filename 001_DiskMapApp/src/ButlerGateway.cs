@@ -82,12 +82,13 @@ public sealed class ButlerGateway
             _cat()?.ShowConfirm(title, body, dangerText, safeText, () =>
             {
                 AppendMemory("confirm-result", $"{title} -> 执行危险侧");
-                // Exceptions from the callbacks are swallowed on the cat path.
-                try { onDanger(); } catch { }
+                // The answer comes later on the cat path, so a failing callback is reported as an
+                // alert instead of reaching the caller as it does from the native dialog.
+                try { onDanger(); } catch (Exception ex) { Notify($"{title} 失败：{ex.Message}", ButlerPriority.Alert, title); }
             }, () =>
             {
                 AppendMemory("confirm-result", $"{title} -> 安全侧");
-                try { onSafe(); } catch { }
+                try { onSafe(); } catch (Exception ex) { Notify($"{title} 失败：{ex.Message}", ButlerPriority.Alert, title); }
             }, timeoutSec, timeoutSafe);
             _cat()?.SetState("alert");
             return;

@@ -102,7 +102,7 @@ public sealed class ButlerWidget : Window
         const double RegionX = 60, RegionY = 100, RegionW = 437, RegionH = 520;
         var img = new Image { Source = new System.Windows.Media.ImageSourceConverter().ConvertFromString("pack://application:,,,/Assets/butler_cat.png") as System.Windows.Media.ImageSource, Stretch = Stretch.UniformToFill };
         _cardHost.Clip = new RectangleGeometry(new Rect(RegionX, RegionY, RegionW, RegionH));
-        img.RenderTransform = new TranslateTransform(-RegionX, -95);
+        img.RenderTransform = new TranslateTransform(-RegionX, -RegionY);
         _cardHost.Child = img;
         Grid.SetColumn(_cardHost, 0);
         _root.Children.Add(_cardHost);

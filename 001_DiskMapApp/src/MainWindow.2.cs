@@ -22,15 +22,15 @@ public partial class MainWindow : System.Windows.Window
     static List<TreeNode> TopDirs(TreeNode root, int n)
     {
         var dirs = new List<TreeNode>();
-        var stack = new System.Collections.Generic.Stack<TreeNode>();
-        foreach (var c in root.Children) stack.Push(c);
-        // The walk stops after 400 collected directories, so the ranking covers those first 400
-        // rather than the whole tree. The root itself is never included.
-        while (stack.Count > 0 && dirs.Count < 400)
+        var queue = new PriorityQueue<TreeNode, long>();
+        foreach (var c in root.Children) queue.Enqueue(c, -c.Size);
+        // Largest first: no folder is bigger than its parent, so the walk can stop after 400
+        // collected directories and they are still the 400 largest. The root is never included.
+        while (queue.Count > 0 && dirs.Count < 400)
         {
-            var d = stack.Pop();
+            var d = queue.Dequeue();
             if (!string.IsNullOrEmpty(d.Path) && d.Size > 0) dirs.Add(d);
-            foreach (var c in d.Children) stack.Push(c);
+            foreach (var c in d.Children) queue.Enqueue(c, -c.Size);
         }
         return dirs.OrderByDescending(x => x.Size).Take(n).ToList();
     }

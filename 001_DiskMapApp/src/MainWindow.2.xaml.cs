@@ -112,23 +112,24 @@ public partial class MainWindow
         if (oldS == null || newS == null) { TimelineSummary.Text = "这两份快照读不出来，换一对试试"; return; }
 
         var changes = Differ.CompareSnapshots(oldS, newS);
-        int grown = 0, added = 0, removed = 0;
+        int grown = 0, added = 0, shrunk = 0, removed = 0;
         foreach (var c in changes)
         {
             switch (c.Kind)
             {
                 case ChangeKind.Added: added++; break;
                 case ChangeKind.Grew: grown++; break;
+                case ChangeKind.Decreased: shrunk++; break;
                 default: removed++; break;
             }
-            // This uses continue rather than break, so the grown, added and removed counters still
-            // cover every change while the list stops at 300 rows.
+            // This uses continue rather than break, so the counters still cover every change while
+            // the list stops at 300 rows.
             if (TimelineList.Items.Count >= 300) continue;   // 列表只装样本
             TimelineList.Items.Add(MakeChangeItem(c));
         }
         TimelineSummary.Text = changes.Count == 0
             ? $"{a.Content} → {b.Content}：这两次扫描之间没有 ≥200MB 的变化（安装落点 ≥20MB 会计入）"
-            : $"{a.Content} → {b.Content} · 共 {changes.Count} 处 · 增长 {grown} · 新增 {added} · 消失 {removed}" +
+            : $"{a.Content} → {b.Content} · 共 {changes.Count} 处 · 增长 {grown} · 新增 {added} · 减少 {shrunk} · 消失 {removed}" +
               (changes.Count > 300 ? "（只列前 300）" : "") + " · 点击条目定位";
     }
 

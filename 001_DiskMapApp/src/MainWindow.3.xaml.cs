@@ -359,8 +359,8 @@ public partial class MainWindow : Window
         {
             var apps = Inventory.InstalledApps();
             // Apps with no install location count toward total but appear in neither list.
-            var cApps = apps.Where(a => a.InstallLocation?.StartsWith(@"C:\") == true).ToList();
-            var otherApps = apps.Where(a => a.InstallLocation != null && !a.InstallLocation.StartsWith(@"C:\")).ToList();
+            var cApps = apps.Where(a => a.InstallLocation?.StartsWith(@"C:\", StringComparison.OrdinalIgnoreCase) == true).ToList();
+            var otherApps = apps.Where(a => a.InstallLocation != null && !a.InstallLocation.StartsWith(@"C:\", StringComparison.OrdinalIgnoreCase)).ToList();
             sb.AppendLine("  \"installedApps\": {");
             sb.AppendLine($"    \"total\": {apps.Count}, \"onC\": {cApps.Count}, \"onOther\": {otherApps.Count},");
             // Quotes become apostrophes and backslashes become forward slashes, so names and paths

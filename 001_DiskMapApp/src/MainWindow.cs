@@ -305,11 +305,15 @@ namespace DiskMap.App
                         "原因：" + (SnapshotStore.LastWriteError ?? "未知") + "\n" +
                         "常见于权限/沙箱限制；正常双击启动一般不受影响。", key: "snapshot-write-fail");
 
+                // 账本按 20 MB 的门槛单独再比较一次。
+                // 首次报道也计入——它就是账本启用后的第一笔比较。
+                RecordLedger(Differ.Compare(previous, tree, 20L * 1024 * 1024), DateTime.Now);
+
                 // 管家：首次报道先不算"刚发生的变化"（避免旧变化结款被当成新装报道）
                 if (changes.Count == 0) return;
-                // Only reached when some change is at least 200 MB. A scan whose changes all fall
-                // below that returns above, so it neither records to the ledger nor sets
-                // _firstReportDone.
+                // Only reached when some change is at least 200 MB (a new folder in an install
+                // container from 20 MB). A scan whose changes all fall below that returns above,
+                // after the ledger has recorded them, so it doesn't set _firstReportDone.
                 _lastChanges = changes;
                 // The first scan with changes still updates the status and the ledger, but pushes
                 // no notification, because those changes may predate the app.
@@ -327,11 +331,9 @@ namespace DiskMap.App
                 {
                     ChangeKind.Added => $"新增 {c.Name} {Fmt.Size(c.Size)}",
                     ChangeKind.Grew => $"{c.Name} 增长 {Fmt.Size(c.Delta)}",
+                    ChangeKind.Decreased => $"{c.Name} 减少 {Fmt.Size(-c.Delta)}",
                     _ => $"{c.Name} 已消失（释放 {Fmt.Size(-c.Delta)}）",
                 }));
-                // 账本按 20 MB 的门槛单独再比较一次。
-                // 首次报道也计入——它就是账本启用后的第一笔比较。
-                RecordLedger(Differ.Compare(previous, tree, 20L * 1024 * 1024), DateTime.Now);
 
                 SetStatus($"{(installCandidates.Count > 0 ? $"新装落点 {installCandidates.Count} 处 · " : "")}{changes.Count} 处变化（点击查看）· {verb}");
 
@@ -390,7 +392,10 @@ namespace DiskMap.App
                 // newLetters starts as a copy of notified and only grows. Equal counts mean no
                 // drive went low for the first time today, so nothing is raised.
                 if (newLetters.Count == notified.Count) return;
-                AddReminder(ReminderLevel.Danger, "磁盘快满了", string.Join("；", warned) + "。建议先清缓存，或把新软件装到其他盘。", ReminderAction.OpenClean, key: "disk-low");
+                // The key names the drives newly low, so another drive's warning within 12 hours
+                // isn't deduplicated away while its letter is saved as notified.
+                AddReminder(ReminderLevel.Danger, "磁盘快满了", string.Join("；", warned) + "。建议先清缓存，或把新软件装到其他盘。", ReminderAction.OpenClean,
+                    key: "disk-low:" + string.Join(",", newLetters.Except(notified).Order()));
                 _gateway?.State("alert");
                 SaveThresholdNotified(newLetters);
                 // Drives are queried a second time. OnDiskLow fires for every drive under the

@@ -203,8 +203,14 @@ public sealed class MapView : FrameworkElement
         _kbf = string.IsNullOrEmpty(kbPath) ? null
             : Current.Children.FirstOrDefault(c =>
                 string.Equals(c.Path, kbPath, StringComparison.OrdinalIgnoreCase));
+        // Selected blocks are looked up by path the same way; those missing from it drop out.
+        var selPaths = _selected.Select(n => n.Path).ToList();
+        _selected.Clear();
+        foreach (var c in Current.Children)
+            if (selPaths.Contains(c.Path, StringComparer.OrdinalIgnoreCase)) _selected.Add(c);
         Relayout();
         NavigationChanged?.Invoke();
+        if (selPaths.Count > 0) SelectionChanged?.Invoke();
     }
 
     /// <summary>
@@ -476,15 +482,15 @@ public sealed class MapView : FrameworkElement
             var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
             foreach (var it in items)
                 DrawBlock(dc, dpi, it.Node, Lerp(it.From, it.To, k), Lerp(it.FromOp, it.ToOp, k));
-            // The last frame is drawn at k = 1. Redraw then replaces the animation items with
-            // _rects, which drops the faded-out blocks.
-            if (t >= 1)
-            {
-                _anim = null;
-                CompositionTarget.Rendering -= AnimTick;
-                Redraw();
-                StartHighlightTimer();
-            }
+        }
+        // The last frame is drawn at k = 1. Once its context has closed, Redraw replaces the
+        // animation items with _rects, which drops the faded-out blocks.
+        if (t >= 1)
+        {
+            _anim = null;
+            CompositionTarget.Rendering -= AnimTick;
+            Redraw();
+            StartHighlightTimer();
         }
     }
 
@@ -651,10 +657,12 @@ public sealed class MapView : FrameworkElement
         if (CanGoBack)
             menu.Items.Add(new System.Windows.Forms.ToolStripMenuItem("返回上一层  Esc", null, (_, _) => Dispatcher.Invoke(GoBack)));
         // With nothing to offer, the method returns before the base handler and no menu is shown.
-        if (menu.Items.Count == 0) return; // nothing to offer
+        if (menu.Items.Count == 0) { menu.Dispose(); return; } // nothing to offer
 
         ToolTip = null;
         var scr = PointToScreen(e.GetPosition(this));
+        // The menu is disposed once closed, after a clicked item's handler has run.
+        menu.Closed += (_, _) => Dispatcher.BeginInvoke(() => menu.Dispose());
         // PointToScreen yields screen pixels, which is what ContextMenuStrip.Show takes.
         menu.Show((int)scr.X, (int)scr.Y);
         base.OnMouseRightButtonUp(e);
