@@ -34,12 +34,12 @@ public static class Ops
     }
     private static string LogPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiskMap", "ops-log.json");
 
-    public static List<OpLogEntry> LoadLog()
+    public static List<OpLogEntry> LoadLog(bool forWrite = false)
     {
-        // A missing or unreadable log loads as empty, and the next SaveLog overwrites the file
-        // with that list.
+        // A missing or unreadable log loads as empty. Callers that save the log pass forWrite, so
+        // an unreadable one throws instead of being overwritten with that list.
         try { return File.Exists(LogPath) ? JsonSerializer.Deserialize<List<OpLogEntry>>(File.ReadAllText(LogPath)) ?? new() : new(); }
-        catch { return new(); }
+        catch when (!forWrite) { return new(); }
     }
     private static void SaveLog(List<OpLogEntry> log)
     {
@@ -103,7 +103,9 @@ public static class Ops
     public static (int Applied, List<string> Failures) Execute(IEnumerable<OpPlan> ops, bool dryRun=false, string? batch=null)
     {
         int applied = 0; var fail = new List<string>();
-        var log = LoadLog();
+        // Nothing runs that couldn't be logged, so nothing done here is left without an undo.
+        List<OpLogEntry> log;
+        try { log = LoadLog(forWrite: !dryRun); } catch (Exception e) { return (0, new() { "操作日志读不出来，未执行：" + e.Message }); }
         foreach (var op in ops)
         {
             // A dry run only checks that move targets are free. Every other op counts as applied,
@@ -145,7 +147,8 @@ public static class Ops
     /// <summary>反向撤回最近 count 个 Move/Quarantine（清回收站无法逆转，跳过）。</summary>
     public static (int Undone, List<string> Failures) Undo(int count = int.MaxValue)
     {
-        var log = LoadLog();
+        List<OpLogEntry> log;
+        try { log = LoadLog(forWrite: true); } catch (Exception e) { return (0, new() { "操作日志读不出来：" + e.Message }); }
         // Newest first, so later steps are undone before the earlier ones. RemoveDir entries count
         // toward count.
         var recent = log.Where(e => e.Kind != OpKind.EmptyRecycleBin).Reverse().Take(count).ToList();
@@ -181,7 +184,8 @@ public static class Ops
     {
         var batch = LatestBatch();
         if (batch == null) return (0, new() { "没有可撤回的批次" });
-        var log = LoadLog();
+        List<OpLogEntry> log;
+        try { log = LoadLog(forWrite: true); } catch (Exception e) { return (0, new() { "操作日志读不出来：" + e.Message }); }
         var entries = log.Where(e => e.Batch == batch && e.Kind != OpKind.EmptyRecycleBin).Reverse().ToList();
         int done = 0; var fail = new List<string>();
         foreach (var e in entries)

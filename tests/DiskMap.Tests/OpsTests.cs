@@ -89,6 +89,13 @@ public class OpsTests
         Assert.True(File.Exists(Path.Combine(parent, "photo", "b.jpg")));
         Assert.True(File.Exists(Path.Combine(parent, "Photo-s", "c.jpg")));
         Assert.Equal(new[] { "a.jpg" }, Directory.GetFiles(target).Select(Path.GetFileName));
+
+        var logFile = Path.Combine(Data, "ops-log.json");
+        var cut = File.ReadAllText(logFile)[..^2];                             // a log cut off mid-write
+        File.WriteAllText(logFile, cut);
+        Assert.Equal((0, 1), (Ops.Execute(plans, false, "again").Applied, Ops.Execute(plans, false, "again").Failures.Count));
+        Assert.Equal(cut, File.ReadAllText(logFile));                          // nothing ran unlogged, the log is left alone
+        File.Delete(logFile);
     }
 
     [Fact]
