@@ -234,7 +234,7 @@ namespace DiskMap.App
             return wrap;
         }
 
-        /// <summary>按动作类型去对应的地方（按需算，详情全在负责人表里）。</summary>
+        /// <summary>按动作类型去对应的地方。</summary>
         private void DoReminderAction(Reminder r)
         {
             switch (r.Action)

@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _suspectShown = new(StringComparer.OrdinalIgnoreCase);
     private bool _reallyExit;
 
-    // 全局热键：唤起管家聊天（管家哲学 §4「随时可聊」）
+    // 全局热键：唤起管家聊天
     private const int ChatHotkeyId = 19777;
     private const uint ModAlt = 0x0001, ModControl = 0x0002;
     private bool _hotkeyOk;
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
     private System.Collections.Generic.List<DiskMap.Windows.InstalledApp> _apps = new();
     private Dictionary<string, WingetApp> _wingetMap = new();
     private List<WingetApp> _wingetIndex = new();
-    // §4.1 合并路径：已鉴定但"无法省事"的进这里，管家才点得到
+    // 已鉴定但"无法省事"的进这里，管家才点得到
     private List<OpPlan> _agentCleanPlans = new();
     private List<(string kind, List<OpPlan> plans, List<string> summary)> _pendingActions = new();
 
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         AgentInput.GotKeyboardFocus += (_, _) => { if (AgentInput.Text == (string)AgentInput.Tag) { AgentInput.Text = ""; AgentInput.Foreground = Ink; } };
         AgentInput.LostKeyboardFocus += (_, _) => { if (AgentInput.Text.Length == 0) { AgentInput.Text = (string)AgentInput.Tag; AgentInput.Foreground = Muted; } };
 
-        // §9 的留存：心跳常开。默认 2 小时静默重扫一次，有变化才说话。
+        // 心跳常开。默认 2 小时静默重扫一次，有变化才说话。
         var heartbeat = new DispatcherTimer { Interval = TimeSpan.FromHours(2) };
         // This runs on the UI thread every two hours, even while the window is hidden in the tray.
         heartbeat.Tick += (_, _) => StartScan(true);
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
     }
 
     // ── 后台：从托盘和管家继续 ─────────────────
-    // 价值在"我不去点它它也干活"（产品自研计划 第一件想法 §3/§4）：
+    // 价值在"我不去点它它也干活"：
     // 关掉窗口不是退出。托盘常驻 + 托管的管家后台守护。
 
     private void BuildTray()
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
         return System.Drawing.Icon.FromHandle(bmp.GetHicon());
     }
 
-    // "安装秘书"：安装一结束就盘点来源/甜区，不等定时表（§9「管家先想完」）
+    // "安装秘书"：安装一结束就盘点来源/甜区，不等定时表
     private void OnInstallEvent(InstallEvent ev)
     {
         // Events that are not yet settled only update the status line. Reminders and the proactive

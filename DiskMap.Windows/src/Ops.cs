@@ -5,7 +5,7 @@ using DiskMap.Core;
 
 namespace DiskMap.Windows;
 
-/// <summary>M2 写操作执行器：隔离移动、归并、清空回收站；每步入日志，逐步撤回。</summary>
+/// <summary>写操作执行器：隔离移动、归并、清空回收站；每步入日志，逐步撤回。</summary>
 public static class Ops
 {
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]

@@ -6,12 +6,12 @@ using Microsoft.Win32;
 namespace DiskMap.Windows;
 
 /// <summary>
-/// 进程级硬件信息（P17）：任务管理器风格的 总内存 / 可用 / CPU 使用率 / Top 内存进程。
+/// 进程级硬件信息：任务管理器风格的 总内存 / 可用 / CPU 使用率 / Top 内存进程。
 /// 均可失败（返回 —/(未知)），不抛。
 /// </summary>
 public record ProcInfo(string Name, int Pid, long WorkingSetMb);
 
-/// <summary>启动项（P23）：注册表自启 / 启动文件夹，只读盘点。</summary>
+/// <summary>启动项：注册表自启 / 启动文件夹，只读盘点。</summary>
 public record StartupItem(string Name, string Command, string Source);
 
 public static class SysMonitor
@@ -228,7 +228,7 @@ public static class SysMonitor
         return list.OrderByDescending(x => x.WorkingSetMb).Take(n).ToList();
     }
 
-    /// <summary>启动项盘点（P23，只读）：HKCU/HKLM Run + 启动文件夹。</summary>
+    /// <summary>启动项盘点（只读）：HKCU/HKLM Run + 启动文件夹。</summary>
     public static List<StartupItem> StartupItems()
     {
         var items = new List<StartupItem>();
