@@ -89,7 +89,7 @@ public partial class MainWindow : System.Windows.Window
         // with nothing staged.
         if (!ok2nd) return (true, reply, false);
 
-        bool ok2 = Dispatcher.Invoke(() =>
+        bool retryStaged = Dispatcher.Invoke(() =>
         {
             // Drops anything left from the first round so only the retry's picks can be executed.
             _pendingActions.Clear();
@@ -97,7 +97,7 @@ public partial class MainWindow : System.Windows.Window
             ParseAndStageActions(reply2);
             return _pendingActions.Count > 0;
         });
-        return (true, ok2 ? reply2 : reply + "\n\n（重试后仍无可执行项，见校验结果）", ok2);
+        return (true, retryStaged ? reply2 : reply + "\n\n（重试后仍无可执行项，见校验结果）", retryStaged);
     }
 
     /// <summary>从回复里抓最后一行 ACTIONS_INDEX:n,n2，把编号映射回快照里的 OpPlan 并入队。</summary>
@@ -143,8 +143,6 @@ public partial class MainWindow : System.Windows.Window
         AgentExecBtn.Visibility = Visibility.Collapsed;
         var actions = AgentPlan.Parse(reply);
         if (actions.Count == 0 || Map.Root is null) return;
-
-        var validCleanup = _agentCleanPlans;
         var notes = new List<string>();
         var hot = new List<string>();
         var allPlans = new List<OpPlan>();
@@ -178,12 +176,12 @@ public partial class MainWindow : System.Windows.Window
                 case "quarantine":
                 {
                     if (a.Paths.Count == 0) { notes.Add($"✗ 不支持的操作 \"{a.Op}\"，已忽略"); continue; }
-                    var valid = a.Paths.Where(p => validCleanup.Any(c => string.Equals(c.Source, p, StringComparison.OrdinalIgnoreCase))).ToList();
+                    var valid = a.Paths.Where(p => _agentCleanPlans.Any(c => string.Equals(c.Source, p, StringComparison.OrdinalIgnoreCase))).ToList();
                     int rejected = a.Paths.Count - valid.Count;
                     if (valid.Count == 0) { notes.Add("✗ quarantine：路径都不在快照 cleanPlans 里，已忽略"); continue; }
                     // Staged plans come from the snapshot's own OpPlan objects; the model's path
                     // strings are only used for matching.
-                    allPlans.AddRange(validCleanup.Where(c => valid.Any(v => string.Equals(v, c.Source, StringComparison.OrdinalIgnoreCase))));
+                    allPlans.AddRange(_agentCleanPlans.Where(c => valid.Any(v => string.Equals(v, c.Source, StringComparison.OrdinalIgnoreCase))));
                     hot.AddRange(valid);
                     notes.Add($"✓ 隔离 {valid.Count} 个缓存目录（移入隔离区，可撤销）" + (rejected > 0 ? $"，忽略 {rejected} 个不在清单里的" : ""));
                     continue;
@@ -336,11 +334,11 @@ public partial class MainWindow : System.Windows.Window
         }
 
         // 缓存优先：有缓存直接亮相，后台静默重扫
-        var cand = ScanService.TryLoadCache();
+        var cached = ScanService.TryLoadCache();
         // A cached tree is shown at once, then replaced in place by a background rescan.
-        if (cand is not null)
+        if (cached is not null)
         {
-            Map.Load(cand);
+            Map.Load(cached);
             MarkFirstFrame();   // 测量钩子：首帧上屏时刻，写到 DISKMAP_PAINTLOG 指定的文件
             SetStatus($"缓存 · {File.GetLastWriteTime(ScanService.CachePath):MM-dd HH:mm} · 后台重扫中…");
             StartScan(replaceExisting: true);

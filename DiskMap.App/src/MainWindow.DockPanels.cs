@@ -140,15 +140,15 @@ public partial class MainWindow : Window
         // 500L * 1024 * 1024 is 524,288,000 bytes.
         _plans = Planner.Build(Map.Root, 500L * 1024 * 1024);
         CleanList.Items.Clear();
-        long rev = 0, irr = 0;
+        long reversible = 0, irreversible = 0;
         foreach (var p in _plans)
         {
             // Plans are split into two totals so the summary shows how much could be undone and
             // how much could not.
-            if (p.Reversible) rev += p.Size; else irr += p.Size;
+            if (p.Reversible) reversible += p.Size; else irreversible += p.Size;
             CleanList.Items.Add(MakePlanItem(p));
         }
-        CleanSummary.Text = $"可撤销 {Fmt.Size(rev)} · 不可撤销 {Fmt.Size(irr)}";
+        CleanSummary.Text = $"可撤销 {Fmt.Size(reversible)} · 不可撤销 {Fmt.Size(irreversible)}";
         CleanResult.Text = "";
     }
 
@@ -266,8 +266,8 @@ public partial class MainWindow : Window
         foreach (var obj in MergeList.Items)
         {
             if (obj is not StackPanel item || item.Tag is not MergeGroup g) continue;
-            var checked_ = item.Children.OfType<StackPanel>().SelectMany(r => r.Children.OfType<CheckBox>()).Any(c => c.IsChecked == true);
-            if (!checked_) continue;
+            var isChecked = item.Children.OfType<StackPanel>().SelectMany(r => r.Children.OfType<CheckBox>()).Any(c => c.IsChecked == true);
+            if (!isChecked) continue;
             var newName = item.Children.OfType<StackPanel>().SelectMany(r => r.Children.OfType<TextBox>()).FirstOrDefault()?.Text.Trim() ?? "";
             // An empty or invalid target drops the whole group without notice. If every checked
             // group drops, callers report that nothing was selected.

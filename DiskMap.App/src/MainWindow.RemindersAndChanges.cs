@@ -51,8 +51,8 @@ namespace DiskMap.App
 
             // Free space counts as 0 when there is no C: drive. It is converted from bytes to GiB
             // and printed with no decimals.
-            var conCDrive = DriveInfo.GetDrives().FirstOrDefault(d => d.Name == "C:\\");
-            double freeGb = (conCDrive?.TotalFreeSpace ?? 0) / 1024.0 / 1024 / 1024;
+            var cDrive = DriveInfo.GetDrives().FirstOrDefault(d => d.Name == "C:\\");
+            double freeGb = (cDrive?.TotalFreeSpace ?? 0) / 1024.0 / 1024 / 1024;
 
             // The AI call runs off the UI thread so the dialog opens at once. Its result must go
             // through Dispatcher.Invoke to touch aiText and dlg.
@@ -216,17 +216,15 @@ namespace DiskMap.App
                         ReminderAction.OpenClean => "去清理",
                         _ => "查看"
                     }, Padding = new Thickness(8, 2, 8, 2), FontSize = 11, Margin = new Thickness(0, 0, 6, 0) };
-                var rr = r;
                 // The reminder is marked read before its action runs, then the list is redrawn
                 // with the new state.
-                b.Click += (_, __) => { ReminderStore.MarkRead(rr); DoReminderAction(rr); RefreshReminders(); };
+                b.Click += (_, __) => { ReminderStore.MarkRead(r); DoReminderAction(r); RefreshReminders(); };
                 foot.Children.Add(b);
             }
             if (!isRead)
             {
                 var b = new Button { Content = "知道了", Padding = new Thickness(8, 2, 8, 2), FontSize = 11 };
-                var rr = r;
-                b.Click += (_, __) => { ReminderStore.MarkRead(rr); RefreshReminders(); };
+                b.Click += (_, __) => { ReminderStore.MarkRead(r); RefreshReminders(); };
                 foot.Children.Add(b);
             }
             content.Children.Add(foot);

@@ -238,12 +238,12 @@ public partial class MainWindow : Window
     {
         try
         {
-            var f = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiskMap");
-            Directory.CreateDirectory(f);
+            var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiskMap");
+            Directory.CreateDirectory(dir);
             // One JSON object per line, with a local-time stamp. Any IO failure is ignored so chat
             // keeps working.
             var line = JsonSerializer.Serialize(new { at = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), kind, text });
-            File.AppendAllText(System.IO.Path.Combine(f, "butler-memory.jsonl"), line + Environment.NewLine);
+            File.AppendAllText(System.IO.Path.Combine(dir, "butler-memory.jsonl"), line + Environment.NewLine);
         }
         catch { }
     }
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
         if (_gateway is null) return;
         // Only the most recently staged batch is offered. An empty list yields a default tuple
         // whose null list becomes empty.
-        var clean = _pendingActions.LastOrDefault().Item2 ?? new();
+        var clean = _pendingActions.LastOrDefault().plans ?? new();
         var n = clean.Count;
         if (n == 0) return; // 纯建议不派活
         var msg = $"我从快照核对过了，共 {n} 条整理动作（归并/缓存隔离，全部可撤销）：\n" +
@@ -345,12 +345,12 @@ public partial class MainWindow : Window
     static (string json, List<OpPlan> plans, int procs, int startups) BuildContextJson(TreeNode? root)
     {
         var plans = new List<OpPlan>();
-        var cpu = SysMonitor.Hardware();
+        var hw = SysMonitor.Hardware();
         var procs = SysMonitor.TopProcesses(8);
         var startups = SysMonitor.StartupItems();
         var sb = new System.Text.StringBuilder();
         sb.AppendLine("{");
-        sb.AppendLine($"  \"cpu\": \"{cpu.Cpu}\", \"cpuLoad2nd\": {SysMonitor.CpuLoad()}, \"ram\": \"{cpu.Ram}\", \"gpu\": \"{cpu.Gpu}\",");
+        sb.AppendLine($"  \"cpu\": \"{hw.Cpu}\", \"cpuLoad2nd\": {SysMonitor.CpuLoad()}, \"ram\": \"{hw.Ram}\", \"gpu\": \"{hw.Gpu}\",");
         // Only ready fixed drives are listed, with the trailing backslash trimmed, so "C:\"
         // becomes "C:".
         sb.AppendLine("  \"disks\": [" + string.Join(", ", DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType == DriveType.Fixed).Select(d => $"{{\"drive\":\"{d.Name.TrimEnd('\\')}\",\"free\":\"{Fmt.Size(d.TotalFreeSpace)}\",\"total\":\"{Fmt.Size(d.TotalSize)}\"}}")) + "],");

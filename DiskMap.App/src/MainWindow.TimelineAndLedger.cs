@@ -29,12 +29,10 @@ public partial class MainWindow
     // Tag 标明按钮对应的状态（"map"/"list"/dock-key），和当前状态一致的那个高亮
     void UpdateNavStates()
     {
-        var navIdle = (Brush)FindResource("AccentWeak");
-        var navBorder = WpfBrushes.Transparent;
-        var hiInk = (Brush)FindResource("Accent");
-        var hiInk2 = (Brush)FindResource("Ink2");
-        var accent = (Brush)FindResource("Accent");
-        var borderTrans = WpfBrushes.Transparent;
+        var litBackground = (Brush)FindResource("AccentWeak");
+        var unlitInk = (Brush)FindResource("Ink2");
+        var litBorder = (Brush)FindResource("Accent");
+        var transparent = WpfBrushes.Transparent;
         foreach (WpfButton b in new[] { MapNavBtn, ViewBtn, MergeBtn, TimelineBtn, SoftBtn,
             AgentBtn, CleanBtn, SoftwareBtn, ScatterBtn, LedgerNavBtn, ReminderNavBtn })
         {
@@ -48,9 +46,9 @@ public partial class MainWindow
                 null => false,
                 _ => _dockKey == tag,
             };
-            b.Background = on ? navIdle : navBorder;
-            b.BorderBrush = on ? accent : borderTrans;
-            b.Foreground = on ? (Brush)FindResource("Ink") : hiInk2;
+            b.Background = on ? litBackground : transparent;
+            b.BorderBrush = on ? litBorder : transparent;
+            b.Foreground = on ? (Brush)FindResource("Ink") : unlitInk;
             b.FontWeight = on ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
         }
     }
@@ -319,13 +317,13 @@ public partial class MainWindow
         // shrink ranks above a 1 GB growth.
         var pending = entries.Where(e => e.Status != "allowed")
             .OrderByDescending(e => Math.Abs(e.Delta)).ToList();
-        var s2 = LedgerStore.Summarize(today);
+        var summary = LedgerStore.Summarize(today);
 
         // The empty check counts all of today's entries, including allowed ones. An all-allowed
         // day shows the summary line while the list shows its placeholder.
         LedgerSummary.Text = entries.Count == 0 ? "今天还没有需要审核的变动。"
-            : $"今日 C 盘净 {(s2.Net >= 0 ? "+" : "-")}{Fmt.Size(Math.Abs(s2.Net))} · " +
-              $"待审 {s2.Pending} 条 · 已审 {s2.Reviewed} 条 · 已静默 {s2.Muted} 条";
+            : $"今日 C 盘净 {(summary.Net >= 0 ? "+" : "-")}{Fmt.Size(Math.Abs(summary.Net))} · " +
+              $"待审 {summary.Pending} 条 · 已审 {summary.Reviewed} 条 · 已静默 {summary.Muted} 条";
 
         LedgerList.Items.Clear();
         _ledgerSelected = null;

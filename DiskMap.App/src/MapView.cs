@@ -112,7 +112,7 @@ public sealed class MapView : FrameworkElement
     private TreeNode? _root;
     private TreeNode? _hover;
     private TreeNode? _highlight;      // node highlighted after navigation, cleared by the highlight timer
-    private TreeNode? _kbf;            // keyboard focus, drawn with a thicker border as an accessibility ring
+    private TreeNode? _keyboardFocus;  // keyboard focus, drawn with a thicker border as an accessibility ring
     private string? _highlightKind;    // filtered view: highlight nodes of this kind
 
     /// <summary>Reset to tree root and jump to a node (used for global search).
@@ -139,7 +139,7 @@ public sealed class MapView : FrameworkElement
             if (!TryPush(prefix)) break;
         }
         _hover = null;
-        _kbf = null;
+        _keyboardFocus = null;
         _selected.Clear();
         _highlight = Current;
         // Only children are laid out, so a target without children is shown inside its parent,
@@ -199,8 +199,8 @@ public sealed class MapView : FrameworkElement
         _highlight = null;
         // Focus is looked up again by path among the new current children, because the old node
         // object belongs to the old tree. It becomes null if there is no match.
-        var kbPath = _kbf?.Path;
-        _kbf = string.IsNullOrEmpty(kbPath) ? null
+        var kbPath = _keyboardFocus?.Path;
+        _keyboardFocus = string.IsNullOrEmpty(kbPath) ? null
             : Current.Children.FirstOrDefault(c =>
                 string.Equals(c.Path, kbPath, StringComparison.OrdinalIgnoreCase));
         // Selected blocks are looked up by path the same way; those missing from it drop out.
@@ -223,7 +223,7 @@ public sealed class MapView : FrameworkElement
         _stack.Push(root);
         _hover = null;
         _highlight = null;
-        _kbf = null;
+        _keyboardFocus = null;
         _selected.Clear();
         Relayout();
         NavigationChanged?.Invoke();
@@ -255,7 +255,7 @@ public sealed class MapView : FrameworkElement
 
         _hover = null;
         ToolTip = null;
-        _kbf = null;
+        _keyboardFocus = null;
         _selected.Clear();
         // _rects is set before the animation so hit-testing and the closing Redraw use the parent
         // layout.
@@ -328,11 +328,11 @@ public sealed class MapView : FrameworkElement
 
         // Opacity 0.5 maps to alpha 128.
         var alpha = (byte)Math.Round(255 * opacity);
-        var c0 = baseBrush.Color;
+        var baseColor = baseBrush.Color;
         // Hovered and selected blocks are lightened by 22 per channel, capped at 255.
         var fill = ReferenceEquals(node, _hover) || _selected.Contains(node)
-            ? Color.FromArgb(alpha, Bump(c0.R), Bump(c0.G), Bump(c0.B))
-            : Color.FromArgb(alpha, c0.R, c0.G, c0.B);
+            ? Color.FromArgb(alpha, Bump(baseColor.R), Bump(baseColor.G), Bump(baseColor.B))
+            : Color.FromArgb(alpha, baseColor.R, baseColor.G, baseColor.B);
 
         var rect = new Rect(c.X, c.Y, c.W, c.H);
         // Ring priority is hot path, then selection, then navigation highlight, then keyboard
@@ -340,7 +340,7 @@ public sealed class MapView : FrameworkElement
         var pen = !string.IsNullOrEmpty(node.Path) && _hotPaths.Contains(node.Path) ? HotPen
             : _selected.Contains(node) ? SelectPen
             : ReferenceEquals(node, _highlight) ? new Pen(HighlightPenBrush, 2)
-            : ReferenceEquals(node, _kbf) ? new Pen(KbPenBrush, 1.5)
+            : ReferenceEquals(node, _keyboardFocus) ? new Pen(KbPenBrush, 1.5)
             : ReferenceEquals(node, _hover) ? new Pen(HoverPenBrush, 1.5)
             : NormalPen;
         // A half-pixel inset centres the stroke on the block edge. Rects of 1 px or less are drawn
@@ -353,8 +353,8 @@ public sealed class MapView : FrameworkElement
         // otherwise. The size line uses 13, 12 or 11 px to match.
         var titlePx = c.W >= 200 && c.H >= 90 ? 16.0 : c.W >= 120 && c.H >= 48 ? 14.0 : TitlePx;
         var subPx = titlePx >= 16 ? 13.0 : titlePx >= 14 ? TitlePx : SubPx;
-        var dark0 = Palette.PickTextHex(kind) == "#111827";
-        var textBrush = new SolidColorBrush(dark0
+        var darkText = Palette.PickTextHex(kind) == "#111827";
+        var textBrush = new SolidColorBrush(darkText
             ? Color.FromArgb((byte)(0.92 * alpha), 17, 24, 39)
             : Color.FromArgb((byte)(0.96 * alpha), 255, 255, 255));
         var maxW = c.W - 10;
@@ -376,7 +376,7 @@ public sealed class MapView : FrameworkElement
         // The size line needs vertical room for the title, the size line and a 12 px margin. At
         // the smallest tier that is 12 + 11 + 12 = 35 px.
         if (c.H < titlePx + subPx + TitlePx) return;
-        var subBrush = new SolidColorBrush(dark0
+        var subBrush = new SolidColorBrush(darkText
             ? Color.FromArgb((byte)(0.62 * alpha), 17, 24, 39)
             : Color.FromArgb((byte)(0.82 * alpha), 255, 255, 255));
         dc.DrawText(MakeText(Fmt.Size(node.Size), subPx, PlainFace, subBrush, dpi),
@@ -411,9 +411,9 @@ public sealed class MapView : FrameworkElement
         // example, pure red (255,0,0) has grey 76 and becomes (144,47,47).
         var gray = (int)Math.Round(0.299 * c.R + 0.587 * c.G + 0.114 * c.B);
         var r = (byte)Math.Round(c.R + (gray - c.R) * t);
-        var gg = (byte)Math.Round(c.G + (gray - c.G) * t);
+        var g = (byte)Math.Round(c.G + (gray - c.G) * t);
         var b = (byte)Math.Round(c.B + (gray - c.B) * t);
-        var brush = new SolidColorBrush(Color.FromRgb(r, gg, b));
+        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
         brush.Freeze();
         return brush;
     }
@@ -438,7 +438,7 @@ public sealed class MapView : FrameworkElement
         _hover = null;
         ToolTip = null;
         _highlight = null;
-        _kbf = null;
+        _keyboardFocus = null;
         _selected.Clear();
         // The push happens before NavigationChanged so handlers see the new Trail.
         _stack.Push(node);
@@ -550,7 +550,7 @@ public sealed class MapView : FrameworkElement
         var n = Hit(e.GetPosition(this));
         // The clicked node becomes keyboard focus before the Ctrl check. Clicking empty space
         // clears focus.
-        _kbf = n;
+        _keyboardFocus = n;
         Focus(); // Keyboard ring accessibility (arrow keys / enter)
         // Ctrl+LeftClick = Toggle multiple selection (display only, won't zoom)
         if (System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control)
@@ -597,7 +597,7 @@ public sealed class MapView : FrameworkElement
             case System.Windows.Input.Key.Up: MoveFocus(0, -1); e.Handled = true; break;
             case System.Windows.Input.Key.Down: MoveFocus(0, 1); e.Handled = true; break;
             case System.Windows.Input.Key.Enter:
-                if (_kbf is { HasChildren: true }) { GoDown(_kbf); e.Handled = true; }
+                if (_keyboardFocus is { HasChildren: true }) { GoDown(_keyboardFocus); e.Handled = true; }
                 break;
         }
         base.OnKeyDown(e);
@@ -608,22 +608,22 @@ public sealed class MapView : FrameworkElement
     private void MoveFocus(int dx, int dy)
     {
         if (_rects.Count == 0) return;
-        if (_kbf is null)
+        if (_keyboardFocus is null)
         {
             // The first arrow press focuses the largest block, whatever the direction.
-            _kbf = _rects.OrderByDescending(r => r.Rect.W * r.Rect.H).First().Node;
+            _keyboardFocus = _rects.OrderByDescending(r => r.Rect.W * r.Rect.H).First().Node;
             Redraw();
             return;
         }
-        var cur = _rects.FirstOrDefault(r => ReferenceEquals(r.Node, _kbf));
+        var cur = _rects.FirstOrDefault(r => ReferenceEquals(r.Node, _keyboardFocus));
         // If the focused node is no longer laid out, focus resets to the largest block.
-        if (cur is null) { _kbf = null; MoveFocus(dx, dy); return; }
+        if (cur is null) { _keyboardFocus = null; MoveFocus(dx, dy); return; }
         var cp = new Point(cur.Rect.X + cur.Rect.W / 2, cur.Rect.Y + cur.Rect.H / 2);
         LaidNode? best = null;
         var bestScore = double.MaxValue;
         foreach (var r in _rects)
         {
-            if (ReferenceEquals(r.Node, _kbf)) continue;
+            if (ReferenceEquals(r.Node, _keyboardFocus)) continue;
             var p = new Point(r.Rect.X + r.Rect.W / 2, r.Rect.Y + r.Rect.H / 2);
             var tx = p.X - cp.X;
             var ty = p.Y - cp.Y;
@@ -634,7 +634,7 @@ public sealed class MapView : FrameworkElement
             var score = along + Math.Abs(tx * dy - ty * dx) * 2; // Mostly in the arrow direction, with slight perpendicular deviation
             if (score < bestScore) { bestScore = score; best = r; }
         }
-        if (best is not null) { _kbf = best.Node; Redraw(); }
+        if (best is not null) { _keyboardFocus = best.Node; Redraw(); }
     }
 
     protected override void OnMouseRightButtonUp(System.Windows.Input.MouseButtonEventArgs e)

@@ -30,8 +30,8 @@ public static class Fmt {
 
     /// <summary>WCAG 对比度 = (较亮+0.05)/(较暗+0.05)。数字越大越清晰。</summary>
     public static double Contrast(string hexA, string hexB) {
-        static double Channel(int r, int g, int e) =>
-            0.2126 * Lin(r) + 0.7152 * Lin(g) + 0.0722 * Lin(e);
+        static double Channel(int red, int green, int blue) =>
+            0.2126 * Lin(red) + 0.7152 * Lin(green) + 0.0722 * Lin(blue);
         static double Lin(int v) {
             double c = v / 255.0;
             // Linearises an sRGB channel, with 0.03928 as the cut between the linear and power

@@ -142,13 +142,13 @@ public static class LedgerStore
     public static LedgerDay Summarize(DateOnly day)
     {
         var list = LoadDay(day);
-        var sm = StatusMap();
+        var statuses = StatusMap();
         long net = list.Sum(e => e.Delta);
         int pend = 0, rev = 0, mut = 0;
         foreach (var e in list)
         {
             // A status from the event log overrides the status stored with the entry.
-            var s = sm.TryGetValue(e.Path, out var ss) ? ss : e.Status;
+            var s = statuses.TryGetValue(e.Path, out var logged) ? logged : e.Status;
             // "allowed" counts as muted. Any status other than "pending" or "allowed" counts as
             // reviewed.
             if (s == "pending") pend++; else if (s == "allowed") mut++; else rev++;

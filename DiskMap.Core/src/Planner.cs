@@ -42,7 +42,7 @@ public static class Planner
 
     private static List<TreeNode> Find(TreeNode root, Func<string, bool> match)
     {
-        var outp = new List<TreeNode>();
+        var found = new List<TreeNode>();
         var stack = new Stack<TreeNode>();
         stack.Push(root);
         while (stack.Count > 0)
@@ -50,9 +50,9 @@ public static class Planner
             var n = stack.Pop();
             // Descent continues past a match, so a matching folder nested in another also yields a
             // plan.
-            if (!string.IsNullOrEmpty(n.Path) && match(n.Path)) outp.Add(n);
+            if (!string.IsNullOrEmpty(n.Path) && match(n.Path)) found.Add(n);
             foreach (var c in n.Children) stack.Push(c);
         }
-        return outp;
+        return found;
     }
 }

@@ -49,7 +49,7 @@ public static class SnapshotStore
             LastWriteError = null;
             // History is newest-first, so this deletes everything past the newest keep files. A
             // failed delete is ignored and retried on the next append.
-            foreach (var (f, _) in History().Skip(keep))
+            foreach (var (f, _) in Histories().Skip(keep))
                 try { File.Delete(f); } catch { }
             return true;
         }
@@ -70,7 +70,6 @@ public static class SnapshotStore
         }
         catch { return new(); }
     }
-    static List<(string file, DateTime taken)> History() => Histories();
 
     /// <summary>最近一次可读的历史快照。</summary>
     public static Snapshot? Previous()

@@ -33,12 +33,12 @@ public static class TreeLoader
         using var fs = File.OpenRead(jsonPath);
         // A file containing only JSON null throws here. Malformed JSON and a missing file throw
         // from the calls themselves.
-        var nav = JsonSerializer.Deserialize<TreeNode>(fs, Options)
+        var root = JsonSerializer.Deserialize<TreeNode>(fs, Options)
                   ?? throw new InvalidDataException("树数据为空: " + jsonPath);
-        Semantics.Paint(nav, null);
+        Semantics.Paint(root, null);
         // DisplayKind is never read from JSON, so it stays null on any node this step does not
         // set.
-        Semantics.AssignDisplayKinds(nav);
-        return nav;
+        Semantics.AssignDisplayKinds(root);
+        return root;
     }
 }

@@ -44,7 +44,7 @@ public static class Ops
     private static void SaveLog(List<OpLogEntry> log)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
-        File.WriteAllText(LogPath, JsonSerializer.Serialize(log, J));
+        File.WriteAllText(LogPath, JsonSerializer.Serialize(log, Indented));
     }
 
     /// <summary>移动文件或目录树（统一原语）。可跨卷：同卷走 move，跨卷走 copy+删源。不支持目录"移入自身"。</summary>
@@ -219,5 +219,5 @@ public static class Ops
         catch (Exception e) { error = e.Message; return false; }
     }
 
-    private static readonly JsonSerializerOptions J = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 }

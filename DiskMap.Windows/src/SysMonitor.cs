@@ -232,9 +232,9 @@ public static class SysMonitor
     public static List<StartupItem> StartupItems()
     {
         var items = new List<StartupItem>();
-        // Reads HKCU, while ReadLm reads HKLM. Values that are not strings, or are empty, are
+        // ReadCu reads HKCU, and ReadLm reads HKLM. Values that are not strings, or are empty, are
         // skipped.
-        void Read(string sub, string source)
+        void ReadCu(string sub, string source)
         {
             try
             {
@@ -264,7 +264,7 @@ public static class SysMonitor
         }
         // Item order is HKLM first, then HKCU, then the startup folder.
         ReadLm(@"Software\Microsoft\Windows\CurrentVersion\Run", "HKLM Run");
-        Read(@"Software\Microsoft\Windows\CurrentVersion\Run", "HKCU Run");
+        ReadCu(@"Software\Microsoft\Windows\CurrentVersion\Run", "HKCU Run");
         // 启动文件夹
         var folder = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
         // Only files directly inside the folder are listed. A failure here keeps the registry
