@@ -31,11 +31,11 @@ public sealed class ButlerGateway
         // confirmation.
         try
         {
-            var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiskMap");
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiskMap");
             Directory.CreateDirectory(dir);
             // One JSON object per line, stamped with local time and no offset.
-            var line = System.Text.Json.JsonSerializer.Serialize(new { at = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), kind, text });
-            System.IO.File.AppendAllText(System.IO.Path.Combine(dir, "butler-memory.jsonl"), line + Environment.NewLine);
+            var line = JsonSerializer.Serialize(new { at = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), kind, text });
+            File.AppendAllText(Path.Combine(dir, "butler-memory.jsonl"), line + Environment.NewLine);
         }
         catch { }
     }

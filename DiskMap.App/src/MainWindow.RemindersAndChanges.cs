@@ -8,13 +8,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using DiskMap.Core;
 using DiskMap.Windows;
-using Forms = System.Windows.Forms;
 
 namespace DiskMap.App
 {
     public partial class MainWindow
     {
-        private void OnSystemInstallSuspect(DiskMap.Windows.InstallEvent ev)
+        private void OnSystemInstallSuspect(InstallEvent ev)
         {
             var (name, path) = (ev.Name, ev.Path);
             // A path already in _suspectShown gets no second dialog, so repeated events for one
@@ -178,7 +177,7 @@ namespace DiskMap.App
             foreach (var r in rows)
                 ReminderList.Items.Add(MakeReminderItem(r, read.Contains(ReminderStore.KeyOf(r))));
             var unread = rows.Count(r => !read.Contains(ReminderStore.KeyOf(r)));
-            ReminderFoot.Text = $"未读 {unread} · 已读 {rows.Count - unread} · 保留 {30} 天";
+            ReminderFoot.Text = $"未读 {unread} · 已读 {rows.Count - unread} · 保留 {ReminderStore.KeepDays} 天";
             if (rows.Count == 0)
                 ReminderList.Items.Add(new TextBlock { Text = "还没有提醒。扫描完成、装机、磁盘吃紧时都会记在这里。", Foreground = Muted, Margin = new Thickness(0, 10, 0, 0), TextWrapping = TextWrapping.Wrap });
             UpdateReminderBadge();
@@ -305,7 +304,7 @@ namespace DiskMap.App
 
                 // 账本按 20 MB 的门槛单独再比较一次。
                 // 首次报道也计入——它就是账本启用后的第一笔比较。
-                RecordLedger(Differ.Compare(previous, tree, 20L * 1024 * 1024), DateTime.Now);
+                RecordLedger(Differ.Compare(previous, tree, LedgerFilter.SingleFileMin), DateTime.Now);
 
                 // 管家：首次报道先不算"刚发生的变化"（避免旧变化结款被当成新装报道）
                 if (changes.Count == 0) return;
@@ -320,7 +319,7 @@ namespace DiskMap.App
 
                 // 新装 = 新增且不小于 20 MB，并且父目录是安装容器。
                 var installCandidates = changes
-                    .Where(c => c.Kind == ChangeKind.Added && c.Size >= 20 * 1024 * 1024
+                    .Where(c => c.Kind == ChangeKind.Added && c.Size >= Differ.InstallAddedMin
                         && AttributionIndex.IsInstallContainer(Path.GetDirectoryName(c.Path.TrimEnd('\\')) ?? ""))
                     .ToList();
 

@@ -1,16 +1,9 @@
 using System.IO;
-using System.Media;
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Effects;
-using System.Windows.Shapes;
-using System.Windows.Threading;
 using DiskMap.Core;
 using DiskMap.Windows;
-using Forms = System.Windows.Forms;
 
 namespace DiskMap.App;
 
@@ -88,11 +81,11 @@ public partial class MainWindow : Window
         if (!_wingetMap.TryGetValue(app.Name, out var w)) return;
         // The target is the typed folder plus the app name; for example "D:\Soft" and "Foo" give
         // "D:\Soft\Foo".
-        var target = System.IO.Path.Combine(SoftTarget.Text.Trim(), app.Name);
+        var target = Path.Combine(SoftTarget.Text.Trim(), app.Name);
         SoftCmd.Text = SoftwareOps.BuildReinstallCommand(w, target)
             + "\n# 先卸载：" + (app.UninstallString ?? "（无卸载串，手动卸载）");
         // Clipboard errors are swallowed; the command still stays in SoftCmd for manual copying.
-        try { System.Windows.Clipboard.SetText(SoftCmd.Text); } catch { }
+        try { Clipboard.SetText(SoftCmd.Text); } catch { }
     }
 
     void FillForceRemove(InstalledApp app)
@@ -105,7 +98,7 @@ public partial class MainWindow : Window
     void RunReinstallClick(InstalledApp app)
     {
         if (!_wingetMap.TryGetValue(app.Name, out var w)) return;
-        var target = System.IO.Path.Combine(SoftTarget.Text.Trim(), app.Name);
+        var target = Path.Combine(SoftTarget.Text.Trim(), app.Name);
 
         // 半自动：先扫 AppData 里的数据目录一起备份
         var dataDirs = SoftwareOps.FindDataDirs(app.Name);
@@ -238,12 +231,12 @@ public partial class MainWindow : Window
     {
         try
         {
-            var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiskMap");
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiskMap");
             Directory.CreateDirectory(dir);
             // One JSON object per line, with a local-time stamp. Any IO failure is ignored so chat
             // keeps working.
             var line = JsonSerializer.Serialize(new { at = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), kind, text });
-            File.AppendAllText(System.IO.Path.Combine(dir, "butler-memory.jsonl"), line + Environment.NewLine);
+            File.AppendAllText(Path.Combine(dir, "butler-memory.jsonl"), line + Environment.NewLine);
         }
         catch { }
     }
@@ -305,7 +298,7 @@ public partial class MainWindow : Window
         // falls through and is rebuilt.
         if (!refresh && _contextTask is { IsCompletedSuccessfully: true })
         {
-            AgentStatus.Text = $"快照就绪（预热过，即点即用）"; // _agentContext 已填好
+            AgentStatus.Text = "快照就绪（预热过，即点即用）"; // _agentContext 已填好
             return;
         }
         // A build already in progress is not started twice, except on refresh, which always starts

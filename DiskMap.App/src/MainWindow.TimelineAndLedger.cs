@@ -3,24 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using DiskMap.Core;
 using DiskMap.Windows;
-using Microsoft.Win32;
-using WpfApp = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfRichTextBox = System.Windows.Controls.RichTextBox;
-using WpfClipboard = System.Windows.Clipboard;
-using WinFormsMessageBox = System.Windows.Forms.MessageBox;
-using WinFormsMessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
-using WinFormsMessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 
 namespace DiskMap.App;
 
@@ -32,8 +19,8 @@ public partial class MainWindow
         var litBackground = (Brush)FindResource("AccentWeak");
         var unlitInk = (Brush)FindResource("Ink2");
         var litBorder = (Brush)FindResource("Accent");
-        var transparent = WpfBrushes.Transparent;
-        foreach (WpfButton b in new[] { MapNavBtn, ViewBtn, MergeBtn, TimelineBtn, SoftBtn,
+        var transparent = Brushes.Transparent;
+        foreach (Button b in new[] { MapNavBtn, ViewBtn, MergeBtn, TimelineBtn, SoftBtn,
             AgentBtn, CleanBtn, SoftwareBtn, ScatterBtn, LedgerNavBtn, ReminderNavBtn })
         {
             var tag = (string)b.Tag;
@@ -49,23 +36,23 @@ public partial class MainWindow
             b.Background = on ? litBackground : transparent;
             b.BorderBrush = on ? litBorder : transparent;
             b.Foreground = on ? (Brush)FindResource("Ink") : unlitInk;
-            b.FontWeight = on ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
+            b.FontWeight = on ? FontWeights.SemiBold : FontWeights.Normal;
         }
     }
 
-    void MapNavClick(object sender, System.Windows.RoutedEventArgs e)
+    void MapNavClick(object sender, RoutedEventArgs e)
     {
         _listMode = false;
-        ListPanel.Visibility = System.Windows.Visibility.Collapsed;
+        ListPanel.Visibility = Visibility.Collapsed;
         CloseDock();
     }
 
-    void RescanClick(object sender, System.Windows.RoutedEventArgs e) => StartScan(true);
+    void RescanClick(object sender, RoutedEventArgs e) => StartScan(true);
 
     bool DockShows(string key) => _dockKey == key;
-    void DockCloseClick(object sender, System.Windows.RoutedEventArgs e) => CloseDock();
+    void DockCloseClick(object sender, RoutedEventArgs e) => CloseDock();
 
-    void TimelineBtnClick(object sender, System.Windows.RoutedEventArgs e)
+    void TimelineBtnClick(object sender, RoutedEventArgs e)
     {
         if (DockShows("timeline")) { CloseDock(); return; }
         OpenTimeline();
@@ -95,7 +82,7 @@ public partial class MainWindow
         RunTimelineDiff();
     }
 
-    void TimelinePick(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    void TimelinePick(object sender, SelectionChangedEventArgs e)
     {
         if (!_loadingTimeline) RunTimelineDiff();
     }
@@ -135,11 +122,11 @@ public partial class MainWindow
     {
         // AddedItems is empty when the selection is cleared, for example by Items.Clear in
         // RunTimelineDiff. This avoids navigating on deselection.
-        if (e.AddedItems.Count != 0 && TimelineList.SelectedItem is System.Windows.Controls.StackPanel { Tag: Change c } && !string.IsNullOrEmpty(c.Path))
+        if (e.AddedItems.Count != 0 && TimelineList.SelectedItem is StackPanel { Tag: Change c } && !string.IsNullOrEmpty(c.Path))
             Map.NavigateTo(c.Path);
     }
 
-    static System.Windows.Controls.StackPanel MakeChangeItem(Change c)
+    static StackPanel MakeChangeItem(Change c)
     {
         // Delta is negative for shrinking and vanished entries, so it is negated to show a
         // positive size.
@@ -150,25 +137,25 @@ public partial class MainWindow
             ChangeKind.Decreased => ("减少", "#EAF2FB", "#2B5C8A", "-" + Fmt.Size(-c.Delta)),
             _ => ("消失", "#FCEBEB", "#A32D2D", "释放 " + Fmt.Size(-c.Delta)),
         };
-        var panel = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(0, 3, 0, 3), Tag = c };
-        var head = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        head.Children.Add(new System.Windows.Controls.Border
+        var panel = new StackPanel { Margin = new Thickness(0, 3, 0, 3), Tag = c };
+        var head = new StackPanel { Orientation = Orientation.Horizontal };
+        head.Children.Add(new Border
         {
-            Background = (Brush)FromHex(bg), CornerRadius = new System.Windows.CornerRadius(3),
-            Padding = new System.Windows.Thickness(5, 1, 5, 1), Margin = new System.Windows.Thickness(0, 0, 6, 0),
-            Child = new System.Windows.Controls.TextBlock { Text = tag, FontSize = 11, Foreground = (Brush)FromHex(ink) },
+            Background = FromHex(bg), CornerRadius = new CornerRadius(3),
+            Padding = new Thickness(5, 1, 5, 1), Margin = new Thickness(0, 0, 6, 0),
+            Child = new TextBlock { Text = tag, FontSize = 11, Foreground = FromHex(ink) },
         });
-        head.Children.Add(new System.Windows.Controls.TextBlock { Text = c.Name, FontWeight = System.Windows.FontWeights.Medium, VerticalAlignment = System.Windows.VerticalAlignment.Center });
-        head.Children.Add(new System.Windows.Controls.TextBlock { Text = "  " + desc, Foreground = (Brush)Muted, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+        head.Children.Add(new TextBlock { Text = c.Name, FontWeight = FontWeights.Medium, VerticalAlignment = VerticalAlignment.Center });
+        head.Children.Add(new TextBlock { Text = "  " + desc, Foreground = Muted, VerticalAlignment = VerticalAlignment.Center });
         panel.Children.Add(head);
-        panel.Children.Add(new System.Windows.Controls.TextBlock { Text = c.Path, Foreground = (Brush)Muted, FontSize = 11, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, MaxWidth = 580 });
+        panel.Children.Add(new TextBlock { Text = c.Path, Foreground = Muted, FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 580 });
         return panel;
     }
 
-    void ViewBtnClick(object sender, System.Windows.RoutedEventArgs e)
+    void ViewBtnClick(object sender, RoutedEventArgs e)
     {
         _listMode = !_listMode;
-        ListPanel.Visibility = _listMode ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        ListPanel.Visibility = _listMode ? Visibility.Visible : Visibility.Collapsed;
         // The rank list is rebuilt only when entering list mode. Leaving it just hides the panel.
         if (_listMode) PopulateRankList();
         UpdateNavStates();
@@ -193,7 +180,7 @@ public partial class MainWindow
     // 把最后一列（完整路径）宽度填满剩余空间
     void FitPathColumn()
     {
-        if (RankList.View is not System.Windows.Controls.GridView gv || gv.Columns.Count == 0) return;
+        if (RankList.View is not GridView gv || gv.Columns.Count == 0) return;
         // Below 60 px the list is most likely not laid out yet, and ActualWidth values would give
         // a useless width.
         if (RankList.ActualWidth < 60) return;
@@ -201,14 +188,14 @@ public partial class MainWindow
         double fixedW = gv.Columns.Take(gv.Columns.Count - 1).Sum(c => c.ActualWidth);
         // For example, a list 800 px wide with 520 px of fixed columns gives 800 - 520 - 30 = 250.
         // The width never drops below 100.
-        last.Width = System.Math.Max(100, RankList.ActualWidth - fixedW - 30);
+        last.Width = Math.Max(100, RankList.ActualWidth - fixedW - 30);
     }
 
     void UpdateSelText()
     {
         var sel = Map.SelectedNodes;
-        if (sel.Count == 0) { SelText.Visibility = System.Windows.Visibility.Collapsed; return; }
-        SelText.Visibility = System.Windows.Visibility.Visible;
+        if (sel.Count == 0) { SelText.Visibility = Visibility.Collapsed; return; }
+        SelText.Visibility = Visibility.Visible;
         SelText.Text = $"已选 {sel.Count} 块 · 合计 {Fmt.Size(sel.Sum(n => n.Size))}";
     }
 
@@ -277,7 +264,7 @@ public partial class MainWindow
     }
 
     // ---------------------------------------------------------------- 账本
-    void LedgerBtnClick(object sender, System.Windows.RoutedEventArgs e)
+    void LedgerBtnClick(object sender, RoutedEventArgs e)
     {
         if (DockShows("ledger")) { CloseDock(); return; }
         ShowDock("ledger", "变动账本 · 只记录不拦截", 560);
@@ -332,32 +319,32 @@ public partial class MainWindow
         _ledgerEntries = pending;
         foreach (var e in pending)
         {
-            var row = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(0, 4, 0, 6), Tag = e };
-            var head = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            head.Children.Add(new System.Windows.Controls.TextBlock
+            var row = new StackPanel { Margin = new Thickness(0, 4, 0, 6), Tag = e };
+            var head = new StackPanel { Orientation = Orientation.Horizontal };
+            head.Children.Add(new TextBlock
             {
                 Text = (e.Delta >= 0 ? "+" : "-") + Fmt.Size(Math.Abs(e.Delta)),
-                FontWeight = System.Windows.FontWeights.Medium,
-                Foreground = (Brush)(e.Delta >= 0 ? FromHex("#8A6D1D") : FromHex("#2B5C8A")),
+                FontWeight = FontWeights.Medium,
+                Foreground = e.Delta >= 0 ? FromHex("#8A6D1D") : FromHex("#2B5C8A"),
             });
-            head.Children.Add(new System.Windows.Controls.TextBlock
+            head.Children.Add(new TextBlock
             {
                 Text = $"  {(e.Kind switch { "system" => "系统", "install" => "安装", "user" => "用户数据", _ => "未知" })}{(e.Status == "pending" ? " · 待审" : " · 已审")}",
-                Foreground = (Brush)Muted, FontSize = 11, VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                Foreground = Muted, FontSize = 11, VerticalAlignment = VerticalAlignment.Center,
             });
             row.Children.Add(head);
-            row.Children.Add(new System.Windows.Controls.TextBlock
+            row.Children.Add(new TextBlock
             {
-                Text = "   " + e.Path, FontSize = 11, Foreground = (Brush)Muted,
-                TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, ToolTip = e.Path,
+                Text = "   " + e.Path, FontSize = 11, Foreground = Muted,
+                TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = e.Path,
             });
             LedgerList.Items.Add(row);
         }
         if (pending.Count == 0)
-            LedgerList.Items.Add(new System.Windows.Controls.TextBlock
+            LedgerList.Items.Add(new TextBlock
             {
-                Text = "今天没有需要你审核的变动", Foreground = (Brush)Muted,
-                Margin = new System.Windows.Thickness(0, 8, 0, 0),
+                Text = "今天没有需要你审核的变动", Foreground = Muted,
+                Margin = new Thickness(0, 8, 0, 0),
             });
         else LedgerList.SelectedIndex = 0;
     }
@@ -372,7 +359,7 @@ public partial class MainWindow
             SetStatus($"已选中：{_ledgerSelected.Path}（{Fmt.Size(Math.Abs(_ledgerSelected.Delta))}）");
     }
 
-    void LedgerAckClick(object sender, System.Windows.RoutedEventArgs e)
+    void LedgerAckClick(object sender, RoutedEventArgs e)
     {
         if (_ledgerSelected is null) { SetStatus("先在上面选一条账目"); return; }
         // The status is keyed by the entry's own day, not by today.
@@ -381,7 +368,7 @@ public partial class MainWindow
         SetStatus("已标记：知道了");
     }
 
-    void LedgerAllowClick(object sender, System.Windows.RoutedEventArgs e)
+    void LedgerAllowClick(object sender, RoutedEventArgs e)
     {
         if (_ledgerSelected is null) { SetStatus("先在上面选一条账目"); return; }
         // This ensures exactly one trailing backslash, so the rule matches whole directory names
@@ -393,7 +380,7 @@ public partial class MainWindow
         SetStatus($"已记住：{dir} 以后不再打扰");
     }
 
-    void LedgerMoveClick(object sender, System.Windows.RoutedEventArgs e)
+    void LedgerMoveClick(object sender, RoutedEventArgs e)
     {
         if (_ledgerSelected is null) { SetStatus("先在上面选一条账目"); return; }
         var entry = _ledgerSelected;
@@ -444,10 +431,10 @@ public partial class MainWindow
         foreach (var a in scatter.Top.Where(a => a.Install.Count >= 2))
             ScatterList.Items.Add(MakeScatterItem(a));
         if (ScatterList.Items.Count == 0)
-            ScatterList.Items.Add(new System.Windows.Controls.TextBlock
+            ScatterList.Items.Add(new TextBlock
             {
                 Text = "没有散落软件——每个软件都只在一处。",
-                Foreground = (Brush)Muted, Margin = new System.Windows.Thickness(0, 8, 0, 0),
+                Foreground = Muted, Margin = new Thickness(0, 8, 0, 0),
             });
         // The history is appended only after ScatterDelta has read the previous record. Appending
         // earlier would compare the scan with itself.

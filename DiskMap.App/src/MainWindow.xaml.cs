@@ -57,7 +57,7 @@ public partial class MainWindow : Window
     private List<OpPlan> _plans = new();
 
     // 系统级安装识别（进 Program Files 的视为安全；否则提醒确认）
-    private System.Collections.Generic.List<DiskMap.Windows.InstalledApp> _apps = new();
+    private List<InstalledApp> _apps = new();
     private Dictionary<string, WingetApp> _wingetMap = new();
     private List<WingetApp> _wingetIndex = new();
     // 已鉴定但"无法省事"的进这里，管家才点得到
@@ -205,8 +205,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            var helper = new System.Windows.Interop.WindowInteropHelper(this);
-            var src = System.Windows.Interop.HwndSource.FromHwnd(helper.Handle);
+            var helper = new WindowInteropHelper(this);
+            var src = HwndSource.FromHwnd(helper.Handle);
             if (src is null) return;
             // The hook goes in before registering, so the first WM_HOTKEY is not lost. Before the
             // window handle exists, FromHwnd returns null and nothing is registered.
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
     {
         if (_hotkeyOk)
         {
-            try { var h = new System.Windows.Interop.WindowInteropHelper(this); UnregisterHotKey(h.Handle, ChatHotkeyId); } catch { }
+            try { var h = new WindowInteropHelper(this); UnregisterHotKey(h.Handle, ChatHotkeyId); } catch { }
         }
         _installWatcher?.Dispose();
         _tray?.Dispose();
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                var info = DiskMap.Windows.Updater.Check(out var note);
+                var info = Updater.Check(out var note);
                 // A null result means no update is offered, and note says why.
                 if (info is null)
                 {
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
                 _tray?.ShowBalloonTip(6000, "发现新版本 " + info.Version,
                     (info.Note.Length > 0 ? info.Note + "\n" : "") + "正在后台下载…",
                     System.Windows.Forms.ToolTipIcon.Info);
-                var dir = DiskMap.Windows.Updater.DownloadAndExtract(info);
+                var dir = Updater.DownloadAndExtract(info);
                 _tray?.ShowBalloonTip(10000, "新版本已就绪 " + info.Version,
                     "已解压到：\n" + Path.GetDirectoryName(dir) +
                     "\n运行该目录下的 DiskMap.exe 即完成升级（旧版可继续用）。",
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         // The trailing backslash is trimmed so the real parent is returned. For "D:\Program
         // Files\Foo\", GetDirectoryName without the trim gives "D:\Program Files\Foo"; with it,
         // "D:\Program Files". A root path gives null, which becomes "".
-        var parent = System.IO.Path.GetDirectoryName(ev.Path.TrimEnd('\\')) ?? "";
+        var parent = Path.GetDirectoryName(ev.Path.TrimEnd('\\')) ?? "";
         // 甜区：约定的软件安装位置
         var sweetRoot = @"D:\Program Files";
         // This is a case-insensitive prefix test, so any parent whose text starts with the sweet
@@ -334,9 +334,9 @@ public partial class MainWindow : Window
         bool outlier = !parent.StartsWith(sweetRoot, StringComparison.OrdinalIgnoreCase);
         AddReminder(outlier ? ReminderLevel.Notable : ReminderLevel.Routine,
             outlier ? $"{ev.Name} 装到了不常用的位置" : $"{ev.Name} 安装完成",
-            $"{DiskMap.Core.Fmt.Size(ev.SizeBytes)} → {parent}" + (outlier ? $"\n常用位置是 {sweetRoot}" : ""),
+            $"{Fmt.Size(ev.SizeBytes)} → {parent}" + (outlier ? $"\n常用位置是 {sweetRoot}" : ""),
             ReminderAction.OpenFolder, ev.Path, "install:" + ev.Path);
-        SetStatus($"安装完成：{ev.Name} {DiskMap.Core.Fmt.Size(ev.SizeBytes)} → {parent}{(outlier ? "（非常用位置）" : "")}");
+        SetStatus($"安装完成：{ev.Name} {Fmt.Size(ev.SizeBytes)} → {parent}{(outlier ? "（非常用位置）" : "")}");
         _proactive?.OnInstallCompleted(ev);
     }
 }
