@@ -43,10 +43,10 @@ public sealed class ButlerChatForm : Form
     public ButlerChatForm()
     {
         Text = "管家猫";
-        FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;   // the pet's own surface, no title bar
+        FormBorderStyle = FormBorderStyle.None;   // the pet's own surface, no title bar
         ShowInTaskbar = false;                                    // a part of the pet, not a window to find
         TopMost = true;
-        StartPosition = System.Windows.Forms.FormStartPosition.Manual;
+        StartPosition = FormStartPosition.Manual;
         Size = new Size(372, 376);
         BackColor = PetSkin.Surface.App;   // flat white background, no gray band
         ForeColor = PetSkin.Ink.Primary;
@@ -55,9 +55,9 @@ public sealed class ButlerChatForm : Form
         Padding = new Padding(1);
 
         // Header: title + close, a flat bar with no divider.
-        _header = new Panel { Dock = System.Windows.Forms.DockStyle.Top, Height = 36, BackColor = PetSkin.Surface.App, Padding = new Padding(16, 0, 8, 0) };
-        _title = new Label { Dock = System.Windows.Forms.DockStyle.Left, AutoSize = false, Width = 120, Text = "管家猫", ForeColor = PetSkin.Ink.Secondary, Font = PetSkin.Type.Small, TextAlign = ContentAlignment.MiddleLeft };
-        _close = new Label { Dock = System.Windows.Forms.DockStyle.Right, AutoSize = false, Width = 28, Text = "✕", ForeColor = PetSkin.Ink.Tertiary, Font = PetSkin.Type.Small, TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand };
+        _header = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = PetSkin.Surface.App, Padding = new Padding(16, 0, 8, 0) };
+        _title = new Label { Dock = DockStyle.Left, AutoSize = false, Width = 120, Text = "管家猫", ForeColor = PetSkin.Ink.Secondary, Font = PetSkin.Type.Small, TextAlign = ContentAlignment.MiddleLeft };
+        _close = new Label { Dock = DockStyle.Right, AutoSize = false, Width = 28, Text = "✕", ForeColor = PetSkin.Ink.Tertiary, Font = PetSkin.Type.Small, TextAlign = ContentAlignment.MiddleCenter, Cursor = Cursors.Hand };
         _close.MouseEnter += (_, _) => _close.ForeColor = PetSkin.Ink.Primary;
         _close.MouseLeave += (_, _) => _close.ForeColor = PetSkin.Ink.Tertiary;
         _close.Click += (_, _) => Hide();
@@ -77,23 +77,23 @@ public sealed class ButlerChatForm : Form
         _header.MouseUp += (_, _) => _dragging = false;
 
         // Transcript — Dock.Fill so it takes all remaining space.
-        _log = new ChatTranscript { Dock = System.Windows.Forms.DockStyle.Fill };
+        _log = new ChatTranscript { Dock = DockStyle.Fill };
         _log.ChipClicked += Ask;
         _log.ShowEmpty("问我磁盘、软件、清理的事。", Array.Empty<string>());
 
         // The transcript sits on the white panel with an 8px side inset.
-        _body = new Panel { Dock = System.Windows.Forms.DockStyle.Fill, BackColor = PetSkin.Surface.App, Padding = new Padding(8, 0, 8, 0) };
+        _body = new Panel { Dock = DockStyle.Fill, BackColor = PetSkin.Surface.App, Padding = new Padding(8, 0, 8, 0) };
         _body.Controls.Add(_log);
 
         // Composer — a rounded input box at the bottom, with a small send
         // button anchored at its bottom-right corner (Messenger-chat shape).
-        _composer = new RoundedPanel { Dock = System.Windows.Forms.DockStyle.Bottom, Height = 64, Margin = new Padding(0), Padding = new Padding(12, 8, 64, 8) };
+        _composer = new RoundedPanel { Dock = DockStyle.Bottom, Height = 64, Margin = new Padding(0), Padding = new Padding(12, 8, 64, 8) };
         _input = new TextBox
         {
-            Dock = System.Windows.Forms.DockStyle.Fill,
+            Dock = DockStyle.Fill,
             Multiline = true,
             AcceptsReturn = true,
-            BorderStyle = System.Windows.Forms.BorderStyle.None,
+            BorderStyle = BorderStyle.None,
             BackColor = PetSkin.Surface.Raised,
             ForeColor = PetSkin.Ink.Primary,
             Font = PetSkin.Type.Body,
@@ -123,7 +123,7 @@ public sealed class ButlerChatForm : Form
 
         var footer = new Panel
         {
-            Dock = System.Windows.Forms.DockStyle.Bottom,
+            Dock = DockStyle.Bottom,
             Height = 76,
             BackColor = PetSkin.Surface.App,
             Padding = new Padding(12, 4, 12, 12)

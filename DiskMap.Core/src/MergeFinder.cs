@@ -39,11 +39,11 @@ public static class MergeFinder
             {
                 // Subfolders come from the live disk, not the scan; a size is found only if the
                 // path text matches a scanned node.
-                foreach (var d in Directory.EnumerateDirectories(parent.Path!))
+                foreach (var d in Directory.EnumerateDirectories(parent.Path))
                 {
                     var attrs = File.GetAttributes(d);
-                    if (attrs.HasFlag(System.IO.FileAttributes.ReparsePoint)) continue;
-                    var name = System.IO.Path.GetFileName(d.TrimEnd('\\'));
+                    if (attrs.HasFlag(FileAttributes.ReparsePoint)) continue;
+                    var name = Path.GetFileName(d.TrimEnd('\\'));
                     var key = Normalize(name);
                     if (key.Length == 0) continue;
                     var has = known.TryGetValue(d, out var s);
@@ -56,7 +56,7 @@ public static class MergeFinder
             foreach (var kv in groupsByName.Where(kv => kv.Value.Count > 1))
             {
                 var dirs = kv.Value.OrderByDescending(d => d.SizeKnown).ThenByDescending(d => d.Size).ToList();
-                groups.Add(new MergeGroup(parent.Path!, dirs));
+                groups.Add(new MergeGroup(parent.Path, dirs));
             }
         }
         return groups.OrderByDescending(g => g.TotalSize).ToList();

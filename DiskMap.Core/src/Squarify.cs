@@ -1,5 +1,4 @@
 namespace DiskMap.Core;
-using System.Linq;
 
 public readonly record struct CoreRect(double X, double Y, double W, double H);
 /// <summary>一个已摆好位置的节点。</summary>

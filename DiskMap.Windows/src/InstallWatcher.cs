@@ -227,7 +227,7 @@ public sealed class InstallWatcher : IDisposable
         }
         catch (Exception ex) { notes.Add("进程枚举失败：" + ex.Message); }
 
-        System.Threading.Thread.Sleep(500); // 让句柄释放
+        Thread.Sleep(500); // 让句柄释放
         // The target is QuarantineRoot\aborted\yyyyMMdd-HHmmss\<folder name>, so a trailing
         // backslash on installDir is trimmed first.
         var qDir = Path.Combine(Ops.QuarantineRoot, "aborted", DateTime.Now.ToString("yyyyMMdd-HHmmss"), Path.GetFileName(installDir.TrimEnd('\\')));

@@ -197,7 +197,7 @@ public static class SysMonitor
         {
             var psi = new ProcessStartInfo
             {
-                FileName = System.Environment.SystemDirectory + @"\tasklist.exe",
+                FileName = Environment.SystemDirectory + @"\tasklist.exe",
                 Arguments = "/fo csv /nh",
                 RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = System.Text.Encoding.UTF8,
                 CreateNoWindow = true,
