@@ -24,7 +24,7 @@ public sealed class ButlerWidget : Window
     private readonly TextBlock _speechText;
 
     private bool _expanded;
-    private System.Windows.Point _dragStart;
+    private Point _dragStart;
     private bool _isDragging;
     private DispatcherTimer? _speechTimer;
 
@@ -93,14 +93,14 @@ public sealed class ButlerWidget : Window
         {
             Width = 68, Height = 88, CornerRadius = new CornerRadius(14),
             BorderThickness = new Thickness(2),
-            BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 110, 86)),
+            BorderBrush = new SolidColorBrush(Color.FromRgb(15, 110, 86)),
             Cursor = System.Windows.Input.Cursors.Hand,
             VerticalAlignment = VerticalAlignment.Center,
-            Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 4, Opacity = 0.45, Color = System.Windows.Media.Colors.Black }
+            Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 4, Opacity = 0.45, Color = Colors.Black }
         };
         // 立绘裁到猫的头身区域
         const double RegionX = 60, RegionY = 100, RegionW = 437, RegionH = 520;
-        var img = new Image { Source = new System.Windows.Media.ImageSourceConverter().ConvertFromString("pack://application:,,,/Assets/butler_cat.png") as System.Windows.Media.ImageSource, Stretch = Stretch.UniformToFill };
+        var img = new Image { Source = new ImageSourceConverter().ConvertFromString("pack://application:,,,/Assets/butler_cat.png") as ImageSource, Stretch = Stretch.UniformToFill };
         _cardHost.Clip = new RectangleGeometry(new Rect(RegionX, RegionY, RegionW, RegionH));
         img.RenderTransform = new TranslateTransform(-RegionX, -RegionY);
         _cardHost.Child = img;
@@ -111,14 +111,14 @@ public sealed class ButlerWidget : Window
         // The fresh transform exists so the cast below can animate it. Y goes 0 to -4 and back, a
         // 3.6 s cycle.
         _cardHost.RenderTransform = new TranslateTransform();
-        ((System.Windows.Media.TranslateTransform)_cardHost.RenderTransform).BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, bob);
+        ((TranslateTransform)_cardHost.RenderTransform).BeginAnimation(TranslateTransform.YProperty, bob);
 
         // 状态面板（默认隐藏，悬停展开）
         _panel = new Border
         {
-            Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(242, 30, 30, 36)),
+            Background = new SolidColorBrush(Color.FromArgb(242, 30, 30, 36)),
             CornerRadius = new CornerRadius(14),
-            BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 110, 86)),
+            BorderBrush = new SolidColorBrush(Color.FromRgb(15, 110, 86)),
             BorderThickness = new Thickness(1.5),
             Padding = new Thickness(14, 10, 14, 10),
             Visibility = Visibility.Collapsed,
@@ -131,7 +131,7 @@ public sealed class ButlerWidget : Window
         panelSp.Children.Add(new TextBlock
         {
             Text = "🐱 管家", FontSize = 12, FontWeight = FontWeights.Medium,
-            Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(62, 207, 158)),
+            Foreground = new SolidColorBrush(Color.FromRgb(62, 207, 158)),
             Margin = new Thickness(0, 0, 0, 6)
         });
 
@@ -142,7 +142,7 @@ public sealed class ButlerWidget : Window
         _observation = new TextBlock
         {
             Text = "", FontSize = 10,
-            Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(142, 142, 152)),
+            Foreground = new SolidColorBrush(Color.FromRgb(142, 142, 152)),
             TextWrapping = TextWrapping.Wrap,
             MaxHeight = 50,
             Margin = new Thickness(0, 0, 0, 6),
@@ -150,7 +150,7 @@ public sealed class ButlerWidget : Window
         };
         panelSp.Children.Add(_observation);
 
-        var btnRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var btnRow = new StackPanel { Orientation = Orientation.Horizontal };
         var openBtn = new Button { Content = "打开", FontSize = 10, Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(0, 0, 4, 0), Cursor = System.Windows.Input.Cursors.Hand };
         openBtn.Click += (_, _) => OpenMainRequested?.Invoke();
         var scanBtn = new Button { Content = "扫描", FontSize = 10, Padding = new Thickness(10, 2, 10, 2), Cursor = System.Windows.Input.Cursors.Hand };
@@ -166,7 +166,7 @@ public sealed class ButlerWidget : Window
         // 管家说话气泡
         _speechBubble = new Border
         {
-            Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(245, 240, 237, 230)),
+            Background = new SolidColorBrush(Color.FromArgb(245, 240, 237, 230)),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 6, 10, 6),
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -179,7 +179,7 @@ public sealed class ButlerWidget : Window
         _speechText = new TextBlock
         {
             FontSize = 10,
-            Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(26, 26, 24)),
+            Foreground = new SolidColorBrush(Color.FromRgb(26, 26, 24)),
             TextWrapping = TextWrapping.Wrap
         };
         _speechBubble.Child = _speechText;
@@ -261,7 +261,7 @@ public sealed class ButlerWidget : Window
     {
         base.Show();
         // 显示后再用 Win32 提到 Z 序最前
-        IntPtr hwnd = (((object?)typeof(System.Windows.Window).GetProperty("Source")) != null)
+        IntPtr hwnd = typeof(Window).GetProperty("Source") != null
             ? new System.Windows.Interop.WindowInteropHelper(this).Handle : IntPtr.Zero;
         // EnsureHandle creates the HWND if none exists yet.
         if (hwnd == IntPtr.Zero)
@@ -352,14 +352,14 @@ public sealed class ButlerWidget : Window
                 var freePct = (int)Math.Round(drv.TotalFreeSpace * 100.0 / drv.TotalSize);
                 var usedPct = 100 - freePct;
 
-                var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 1) };
+                var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 1) };
 
                 // 盘符
                 row.Children.Add(new TextBlock
                 {
                     Text = drv.Name.TrimEnd('\\') + " ",
                     FontSize = 9, Width = 20,
-                    Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(142, 142, 152))
+                    Foreground = new SolidColorBrush(Color.FromRgb(142, 142, 152))
                 });
 
                 // 进度条背景
@@ -367,7 +367,7 @@ public sealed class ButlerWidget : Window
                 {
                     Width = 130, Height = 6,
                     CornerRadius = new CornerRadius(3),
-                    Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(51, 51, 58)),
+                    Background = new SolidColorBrush(Color.FromRgb(51, 51, 58)),
                     VerticalAlignment = VerticalAlignment.Center
                 };
 
@@ -378,10 +378,10 @@ public sealed class ButlerWidget : Window
                     Height = 6,
                     CornerRadius = new CornerRadius(3),
                     Background = new SolidColorBrush(usedPct > 90
-                        ? System.Windows.Media.Color.FromRgb(232, 104, 104)
+                        ? Color.FromRgb(232, 104, 104)
                         : usedPct > 75
-                        ? System.Windows.Media.Color.FromRgb(212, 168, 67)
-                        : System.Windows.Media.Color.FromRgb(62, 207, 158)),
+                        ? Color.FromRgb(212, 168, 67)
+                        : Color.FromRgb(62, 207, 158)),
                     HorizontalAlignment = HorizontalAlignment.Left
                 };
                 // The fill is 130 × used%, so 88% gives 114.4. Above 90 is red, above 75 amber,
@@ -394,7 +394,7 @@ public sealed class ButlerWidget : Window
                 {
                     Text = " " + DiskMap.Core.Fmt.Size(drv.TotalFreeSpace),
                     FontSize = 8,
-                    Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(142, 142, 152)),
+                    Foreground = new SolidColorBrush(Color.FromRgb(142, 142, 152)),
                     VerticalAlignment = VerticalAlignment.Center
                 });
 
