@@ -33,13 +33,13 @@ public static class Inventory
                 {
                     using var app = k.OpenSubKey(name);
                     if (app == null) continue;
-                    var dn = app.GetValue("DisplayName") as string;
+                    var displayName = app.GetValue("DisplayName") as string;
                     // Entries without a DisplayName are not listed as programs.
-                    if (string.IsNullOrWhiteSpace(dn)) continue;
-                    var sc = app.GetValue("SystemComponent");
+                    if (string.IsNullOrWhiteSpace(displayName)) continue;
+                    var systemComponent = app.GetValue("SystemComponent");
                     // A DWORD is returned as int; any other type or value keeps the entry.
-                    if (sc is int v && v == 1) continue; // 系统组件不算普通软件
-                    list.Add(new InstalledApp(dn, app.GetValue("Publisher") as string,
+                    if (systemComponent is int v && v == 1) continue; // 系统组件不算普通软件
+                    list.Add(new InstalledApp(displayName, app.GetValue("Publisher") as string,
                         app.GetValue("InstallLocation") as string,
                         app.GetValue("UninstallString") as string,
                         app.GetValue("InstallDate") as string, label, name));

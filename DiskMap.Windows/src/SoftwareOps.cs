@@ -76,9 +76,9 @@ public static class SoftwareOps
         if (killed > 0) Thread.Sleep(500); // 让句柄释放
 
         var at = DateTime.Now;
-        var q = Path.Combine(Ops.QuarantineRoot, "force-removed", at.ToString("yyyyMMdd-HHmmss"), Path.GetFileName(dir));
-        if (!Ops.Move(dir, q, out var err)) { log.Add($"目录移入隔离区失败：{err}（卸载键未动）"); return log; }
-        log.Add($"已把 {dir} 移入隔离区（可撤销）：{q}");
+        var quarantined = Path.Combine(Ops.QuarantineRoot, "force-removed", at.ToString("yyyyMMdd-HHmmss"), Path.GetFileName(dir));
+        if (!Ops.Move(dir, quarantined, out var err)) { log.Add($"目录移入隔离区失败：{err}（卸载键未动）"); return log; }
+        log.Add($"已把 {dir} 移入隔离区（可撤销）：{quarantined}");
 
         var key = UninstallKey(app);
         var keyDeleted = false;
@@ -99,7 +99,7 @@ public static class SoftwareOps
         try
         {
             var records = LoadLog();
-            records.Add(new ForceRemoveRecord(at, app.Name ?? "", dir, q, key ?? "", keyDeleted));
+            records.Add(new ForceRemoveRecord(at, app.Name ?? "", dir, quarantined, key ?? "", keyDeleted));
             Directory.CreateDirectory(DataDir);
             File.WriteAllText(LogPath, JsonSerializer.Serialize(records));
         }
@@ -184,8 +184,8 @@ public static class SoftwareOps
             log.Add(code == 0 ? "卸载完成" : $"卸载未正常结束（{code}）：{outp}");
         }
 
-        var (ic, io) = Run("winget", BuildReinstallCommand(w, target)["winget ".Length..] + " --disable-interactivity", 300000);
-        log.Add(ic == 0 ? $"已用 winget 装到 {target}" : $"winget 安装失败（{ic}）：{io}");
+        var (installCode, installOutput) = Run("winget", BuildReinstallCommand(w, target)["winget ".Length..] + " --disable-interactivity", 300000);
+        log.Add(installCode == 0 ? $"已用 winget 装到 {target}" : $"winget 安装失败（{installCode}）：{installOutput}");
 
         foreach (var (dir, bak) in backups)
         {
